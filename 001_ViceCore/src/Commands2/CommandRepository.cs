@@ -1,0 +1,9 @@
+namespace Commands2
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class CommandRepository
+    {
+    }
+}

@@ -1,0 +1,23 @@
+namespace Vice.Core.Common
+{
+    /// <summary>
+    /// Selection and hover contracts for items shown in views. Delta is the movement since the
+    /// previous hover.
+    /// </summary>
+    public interface IHighlightable
+    {
+        bool IsHighlighted { get; set; }
+    }
+    public interface ISelectable
+    {
+        bool IsSelected { get; set; }
+    }
+    public interface ISelectionBlocking
+    {
+        bool AllowSection { get; }
+    }
+    public interface IHoverTracking
+    {
+        void NotifyHover(System.Windows.Point point, System.Windows.Vector delta);
+    }
+}

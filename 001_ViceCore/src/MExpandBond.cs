@@ -1,0 +1,13 @@
+namespace Vice.Core
+{
+    /// <summary>
+    /// Bodyless message; its type name alone carries the request.
+    /// </summary>
+    public class MExpandBond
+        : BondMessage
+    {
+        public MExpandBond()
+        {
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using Vice.Core;
+using Vice.Core.Interop;
+using Vice.Core.Common;
+
+
+namespace Belsarix.Plugin
+{
+    // Definition of the Connection Point Highlight Modes
+    public enum ConnectionPointHighlights
+    {
+        /// <summary>
+        /// These are the highlight states a connection point can display.
+        /// </summary>
+        None,
+        Hover,
+        Compatible,
+        CompatibleBlocked,
+        Coerce
+    }
+
+    // Definition of the Connection Point Highlight Interface
+    public interface IConnectionPointHighlight
+    {
+        ConnectionPointHighlights Highlight { get; set; }
+    }
+}

@@ -1,0 +1,63 @@
+using System.Windows;
+
+namespace Belsarix.Plugin
+{
+	public class ProcedureRegion : ITranslatable
+	{
+		private static Size ApproximateOperatorSize = new Size(75, 90);
+
+
+		public ProcedureRegion(Rect bounds)
+		{
+			Bounds = bounds;
+		}
+
+
+		public ProcedureRegion(Point Location, Size Size)
+		{
+			Bounds = new Rect(Location, Size);
+		}
+
+		public ProcedureRegion(Point Location)
+		{
+			Bounds = new Rect(Location, ApproximateOperatorSize);
+		}
+
+
+		public Rect Bounds
+		{
+			get;
+			set;
+		}
+
+
+		public Point Location
+		{
+			get
+			{
+				return Bounds.TopLeft;
+			}
+
+			set
+			{
+				Rect r = Bounds;
+				r.Location = value;
+				Bounds = r;
+			}
+		}
+
+
+		public int ID
+		{
+			get;
+			set;
+		}
+
+
+		public object TranslationState
+		{
+			get;
+			set;
+		}
+	}
+}
