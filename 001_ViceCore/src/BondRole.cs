@@ -21,6 +21,9 @@ namespace Vice.Core
         NumPriorities = High+1,
         
         HighestPriority = High,
-        LowestPriority = Low
+        LowestPriority = Low,
+
+        Min = LowestPriority,
+        Max = HighestPriority
     }
 }

@@ -1,5 +1,12 @@
 namespace Vice.Core
 {
+    /// <summary>
+    /// The kind of window a dynamic window view model is shown in.
+    /// </summary>
+    public enum DynamicWindowType
+    {
+    }
+
     public interface IDynamicWindowViewModel
     {
         /// <summary>

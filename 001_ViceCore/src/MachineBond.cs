@@ -95,7 +95,7 @@ namespace Vice.Core
         {
             InitIDGenerator();
             Bond.SetID(this, ms_RootID);
-            AddWard(this);
+            AddWard((Bond)this);
             AddBoundary(this);
             m_MachineBootMarshal = new ObjectMarshal(GetType(), this);
             Stats = new StatCollection();
@@ -127,21 +127,36 @@ namespace Vice.Core
 		/// </summary>
 		public static void RegisterAssembly(Type type_of_object_from_assembly)
 		{
-			var assembly_types = type_of_object_from_assembly.Assembly.GetTypes();
+			Type[] assembly_types;
+			try
+			{
+				assembly_types = type_of_object_from_assembly.Assembly.GetTypes();
+			}
+			catch (ReflectionTypeLoadException e)
+			{
+				// Where WPF is missing (Mono) its controls cannot load; bonds and messages still can.
+				assembly_types = e.Types;
+			}
 			foreach (var t in assembly_types)
 			{
-				if (t.IsClass && !t.IsAbstract)
+				try
 				{
-					if (typeof(BondMessage).IsAssignableFrom(t))
+					if (t != null && t.IsClass && !t.IsAbstract)
 					{
-						var cons = t.GetConstructor(Type.EmptyTypes);
-						m_MessageCreators[t.Name] = cons;
+						if (typeof(BondMessage).IsAssignableFrom(t))
+						{
+							var cons = t.GetConstructor(Type.EmptyTypes);
+							m_MessageCreators[t.Name] = cons;
+						}
+						else if (typeof(Bond).IsAssignableFrom(t))
+						{
+							var cons = t.GetConstructor(Type.EmptyTypes);
+							m_BondCreators[t.Name] = cons;
+						}
 					}
-					else if (typeof(Bond).IsAssignableFrom(t))
-					{
-						var cons = t.GetConstructor(Type.EmptyTypes);
-						m_BondCreators[t.Name] = cons;
-					}
+				}
+				catch (TypeLoadException)
+				{
 				}
 			}
 		}

@@ -9,6 +9,13 @@ namespace Vice.Core
 	public delegate void StatsEventHandler( StatsChangedEvent e );
 
 	/// <summary>
+	/// Raised through StatsEventHandler when statistics change.
+	/// </summary>
+	public class StatsChangedEvent : EventArgs
+	{
+	}
+
+	/// <summary>
 	/// One named statistic read from a binary message; each numeric property has a matching Desc
 	/// string so bindings can show a formatted value.
 	/// </summary>

@@ -61,7 +61,7 @@ namespace Vice.Core
 			{
 				int handle = kvp.Key;
 				DataValue datavalue = kvp.Value;
-				foreach(var property in this)
+				foreach(PropertyBond property in this)
 				{
 					if(property.Handle == handle)
 					{

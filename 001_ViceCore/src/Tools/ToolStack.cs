@@ -74,7 +74,7 @@ namespace Vice.Core.Tools
         /// <summary>
         /// Sets the current targets of the given toolbox.
         /// </summary>
-        public void SetTargets(Toolbox.ToolboxType type, object[] targets)
+        public void SetTargets(Toolbox.ToolboxType type, params object[] targets)
         {
             // Setting one layer's targets also passes them down as the context of the next layer
             // (Editor to View, View to Selection, Selection to Hover), so each toolbox sees the

@@ -66,7 +66,10 @@ namespace Vice.Core.Tools
             Selection,
             Hover,
             Drag,
-            Keyboard
+            Keyboard,
+
+            // Other names of the layers above, as the tools and views use them.
+            Control = Selection
         }
 
         #endregion
