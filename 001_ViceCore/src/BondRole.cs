@@ -24,6 +24,8 @@ namespace Vice.Core
         LowestPriority = Low,
 
         Min = LowestPriority,
-        Max = HighestPriority
+        Max = HighestPriority,
+        NORMAL = Normal,
+        HIGH = High
     }
 }

@@ -9,10 +9,10 @@ namespace Vice.Core
 	/// </summary>
 	public struct Colour
 	{
-		public float Red { get; set; }
-		public float Green { get; set; }
-		public float Blue { get; set; }
-		public float Alpha { get; set; }
+		public float Red;
+		public float Green;
+		public float Blue;
+		public float Alpha;
 
 		public float R { get { return Red; } }
 		public float G { get { return Green; } }

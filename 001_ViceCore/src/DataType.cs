@@ -7,7 +7,8 @@ namespace Vice.Core
     {
         Face,
         Corner,
-        Centre
+        Centre,
+        Local
     }
     /// <summary>
     /// ModelSegment and Frame are explicitly set to 20 and 21. They do not follow List.
@@ -25,7 +26,23 @@ namespace Vice.Core
         Matrix,
         String,
         List,
+        UInt32,
+        Pair,
+        Quaternion,
+        Constant,
+        ConstantArray,
+        OperatorData,
         ModelSegment = 20,
-        Frame = 21
+        Frame = 21,
+        MAX,
+
+        // Other names of the kinds above.
+        Boolean = Bool,
+        Colour = FColour,
+        HDRColour = FColour,
+        Content = ModelSegment,
+        Unknown = None,
+        TypeUnknown = None,
+        Invalid = None
     } 
 }

@@ -15,6 +15,7 @@ namespace Vice.Core
 			switch (datatype)
 			{
 				case DataType.Integer: return typeof(int);
+				case DataType.UInt32: return typeof(uint);
 				case DataType.Float: return typeof (float);
 				case DataType.Bool: return typeof (bool);
 				case DataType.BColour: return typeof(System.Drawing.Color);

@@ -28,7 +28,7 @@ namespace Vice.Core
 		{
 			DataType.Integer, DataType.Float, DataType.Bool, DataType.BColour, DataType.FColour,
 			DataType.Vector2, DataType.Vector3, DataType.Matrix, DataType.String, DataType.List,
-			DataType.ModelSegment, DataType.Frame
+			DataType.ModelSegment, DataType.Frame, DataType.UInt32
 		};
 
 		#endregion
@@ -240,6 +240,7 @@ namespace Vice.Core
 				case DataType.List: return TypeIDs.iList;
 				case DataType.ModelSegment: return TypeIDs.iModelSegment;
 				case DataType.Frame: return TypeIDs.iFrame;
+				case DataType.UInt32: return TypeIDs.iUInt32;
 				default: return 0;
 			}
 		}
@@ -363,6 +364,7 @@ namespace Vice.Core
 			switch (type)
 			{
 				case DataType.Integer: writer.Write((int)value); break;
+				case DataType.UInt32: writer.Write((uint)value); break;
 				case DataType.Float: writer.Write((float)value); break;
 				case DataType.Bool: writer.Write((bool)value); break;
 				case DataType.BColour: writer.Write(((System.Drawing.Color)value).ToArgb()); break;
@@ -386,6 +388,7 @@ namespace Vice.Core
 			switch (type)
 			{
 				case DataType.Integer: return reader.ReadInt32();
+				case DataType.UInt32: return reader.ReadUInt32();
 				case DataType.Float: return reader.ReadSingle();
 				case DataType.Bool: return reader.ReadBoolean();
 				case DataType.BColour: return System.Drawing.Color.FromArgb(reader.ReadInt32());
@@ -482,6 +485,7 @@ namespace Vice.Core
 			{
 				case DataType.None: return "";
 				case DataType.Integer: return ((int)value).ToString(inv);
+				case DataType.UInt32: return ((uint)value).ToString(inv);
 				case DataType.Float: return ((float)value).ToString("R", inv);
 				case DataType.Bool: return value.ToString();
 				case DataType.BColour: return ((System.Drawing.Color)value).ToArgb().ToString("X8", inv);
@@ -509,6 +513,7 @@ namespace Vice.Core
 			{
 				case DataType.None: return null;
 				case DataType.Integer: return int.Parse(text, inv);
+				case DataType.UInt32: return uint.Parse(text, inv);
 				case DataType.Float: return float.Parse(text, inv);
 				case DataType.Bool: return bool.Parse(text);
 				case DataType.BColour: return System.Drawing.Color.FromArgb(int.Parse(text, NumberStyles.HexNumber, inv));

@@ -39,6 +39,7 @@ static class TypeIDs
     public const int iList = 1953720652;
     public const int iModelSegment = 1836016967;
     public const int iFrame = 1835102790;
+    public const int iUInt32 = 842233120;
 
     public const char cInteger = 'i';
     public const char cFloat = 'f';
@@ -52,4 +53,5 @@ static class TypeIDs
     public const char cList = '[';
     public const char cModelSegment = '#';
     public const char cFrame = 'F';
+    public const char cUInt32 = 'u';
 }

@@ -1,5 +1,4 @@
 using Vice.Core;
-using Vice.Core.Interop;
 using Vice.Core.Common;
 
 
@@ -15,7 +14,16 @@ namespace Belsarix.Plugin
         Hover,
         Compatible,
         CompatibleBlocked,
-        Coerce
+        Coerce,
+        Default,
+        Compatible2,
+        Chosen2,
+
+        // Other names of the states above.
+        Visible = Default,
+        Hidden = None,
+        Possible = Compatible,
+        Targeted = Hover
     }
 
     // Definition of the Connection Point Highlight Interface

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows;
-using Belsarix.Net;
 using Vice.Core;
 using Vice.Core.Maths;
  

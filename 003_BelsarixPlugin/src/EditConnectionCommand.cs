@@ -3,7 +3,6 @@ using System.Linq;
 using Belsarix.Net;
 
 using Vice.Core;
-using Vice.Core.Interaction;
 
 namespace Belsarix.Plugin
 {
@@ -150,7 +149,7 @@ namespace Belsarix.Plugin
 										int sink_id,
 										int sink_connection_id,
 										int source_id,
-										ConnectFrom source_type,
+										ConnectFrom source_type = ConnectFrom.Constant,
 										int source_connection_id = 0, 
 										int old_connected_constant_id = 0
 									) 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Vice.Core;
 using Vice.Core.Common;
-using Vice.Core.Async;
 using Vice.Core.Maths;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using Vice.Core;
 using Vice.Core.Common;
-using Vice.Core.Interop;
 
 namespace Belsarix.Plugin
 {

@@ -5,9 +5,7 @@ using System.Linq;
 using System.Text;
 using Vice.Core;
 using Vice.Core.Common;
-using Vice.Core.Async;
 using Vice.Core.Maths;
-using Vice.Core.Operators;
 
 namespace Belsarix.Plugin
 {
@@ -142,8 +140,8 @@ namespace Belsarix.Plugin
         {
             var meta_index=desc_ex.IndexOfNonEscaped('|');
             if (meta_index!=-1)
-                return desc_ex.Substring(0, meta_index);
-            return desc_ex;
+                desc_ex=desc_ex.Substring(0, meta_index);
+            return desc_ex.Replace("\\|", "|");
         }
         #endregion
     }

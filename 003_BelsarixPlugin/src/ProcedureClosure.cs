@@ -7,7 +7,6 @@ using System.Windows;
 using Vice.Core;
 using Vice.Core.Common;
 using Vice.Core.Maths;
-using Vice.Core.Properties;
 
 namespace Belsarix.Plugin
 {

@@ -2,10 +2,6 @@ using System;
 using System.Windows;
 using Vice.Core;
 using Vice.Core.Common;
-using Vice.Core.DataStructures;
-using Vice.Services;
-using Vice.Session;
-using Vice.Session.Actions;
 
 namespace Belsarix.Plugin
 {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Vice.Core;
 using Vice.Core.Common;
-using Vice.Core.DataStructures;
 using Vice.Core.Maths;
-using Vice.Session;
 
 namespace Belsarix.Plugin
 {
@@ -325,7 +323,7 @@ namespace Belsarix.Plugin
             return m_OperatorDefinition.GetDefaultInputValue(m_InputID);
         }
 
-        public OperatorConnection Connection
+        public override OperatorConnection Connection
         {
             get
             {

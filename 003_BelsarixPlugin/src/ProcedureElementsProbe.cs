@@ -8,11 +8,6 @@ using Vice.Core.Common;
 
 namespace Belsarix.Plugin
 {
-	public interface IConnectionPointHighlight
-	{
-		ConnectionPointHighlights Highlight { get; set; }
-	}
-
 	public abstract class ProcedureElementProbe: Bond, IHighlightable, ISelectable, IConnectionPointHighlight, IProcedureElement
 	{
 		public abstract int ProcedureElementID { get; }

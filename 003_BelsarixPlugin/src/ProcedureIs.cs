@@ -11,6 +11,15 @@ namespace Belsarix.Plugin
         /// </summary>
         Available, // The procedure is available
         Viewable = 3,  // The procedure is available for viewing, but not editing
-        Editable = 4   // The procedure is available for editing
+        Editable = 4,  // The procedure is available for editing
+
+        // The stages callers ask for, each at the level that gives what it needs: the inputs and
+        // outputs (and so the default inputs) for a live view, the operators and constants for
+        // editing connections, instancing or opening a procedure.
+        Baked = Viewable,
+        Loaded = Editable,
+        OperatorsLoaded = Editable,
+        Built = Editable,
+        Instrumented = Editable
     }
 }

@@ -6,7 +6,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 
-using Belsarix.Plugin.Translators;
 using Vice.Core;
 
 namespace Belsarix.Plugin

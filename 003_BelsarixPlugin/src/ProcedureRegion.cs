@@ -59,5 +59,10 @@ namespace Belsarix.Plugin
 			get;
 			set;
 		}
+
+
+		public double TranslationMultiplier { get { return 1.0; } }
+		public Point MinimumTranslation { get { return new Point(double.MinValue, double.MinValue); } }
+		public Point MaximumTranslation { get { return new Point(double.MaxValue, double.MaxValue); } }
 	}
 }

@@ -38,6 +38,7 @@ namespace Belsarix.Plugin
 		public virtual string Description { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
 		public virtual DataValue CreateDefaultValue() { throw new NotImplementedException(); }
 		public virtual OperatorMetadata Metadata { get { return null; } }
+		public virtual OperatorConnection Connection { get { return null; } }
 
 		public OperatorProbeBase OperatorDescriptor 
 		{ 

@@ -12,6 +12,7 @@ namespace FenroLix.Tests
 		public static IEnumerable<object[]> Values()
 		{
 			yield return new object[] { DataType.Integer, -17 };
+			yield return new object[] { DataType.UInt32, 4000000000u };
 			yield return new object[] { DataType.Float, 2.5f };
 			yield return new object[] { DataType.Bool, true };
 			yield return new object[] { DataType.BColour, System.Drawing.Color.FromArgb(128, 10, 20, 30) };
@@ -61,6 +62,9 @@ namespace FenroLix.Tests
 			Assert.Equal(DataType.Integer, new DataValue((object)7L).DataType);
 			Assert.Equal(DataType.Vector3, new DataValue(typeof(Vector3)).DataType);
 			Assert.Equal(DataType.None, new DataValue().DataType);
+			Assert.Equal(DataType.Bool, new DataValue(DataType.Boolean).DataType);
+			Assert.Equal(DataType.FColour, new DataValue(DataType.HDRColour).DataType);
+			Assert.Equal(typeof(ModelSegment), new DataValue(DataType.Content).Type);
 			Assert.Throws<InvalidDataException>(() => DataValue.Parse(12345, "1"));
 			Assert.Throws<FormatException>(() => DataValue.Parse(DataValue.DataTypeToTypeID(DataType.Vector3), "1,2"));
 		}

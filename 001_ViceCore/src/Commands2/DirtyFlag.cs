@@ -16,7 +16,11 @@ namespace Commands2
             Undo,
             Redo,
             Load,
-            Save
+            Save,
+
+            // Other names of Edit.
+            Data = Edit,
+            DataEdit = Edit
         }
 
 
@@ -88,7 +92,7 @@ namespace Commands2
 
 
 
-        public void Modify(Operation operation)
+        public void Modify(Operation operation = Operation.Edit)
         {
             switch (operation)
             {

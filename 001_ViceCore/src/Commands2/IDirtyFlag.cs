@@ -10,6 +10,6 @@ namespace Commands2
         bool IsDirty { get; }
         bool IsClean { get; }
 
-        void Modify(DirtyFlag.Operation operation);
+        void Modify(DirtyFlag.Operation operation = DirtyFlag.Operation.Edit);
     }
 }
