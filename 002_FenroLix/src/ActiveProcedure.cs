@@ -1,5 +1,4 @@
 using Belsarix.Plugin;
-using Belsarix.Resources.Helpers;
 using System;
 using System.ComponentModel;
 using System.Linq;

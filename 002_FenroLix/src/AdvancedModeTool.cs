@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.IO;
 
 using Vice.Core;
-using Vice.Core.View;
 using Vice.Core.Tools;
 
 using FenroLix.Tools;

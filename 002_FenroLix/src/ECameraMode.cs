@@ -1,5 +1,4 @@
 using Sharp3D.Math.Core;
-using Belsarix.Geometry;
 using System.Windows.Media.Media3D;
 using System.Xml.Serialization;
 

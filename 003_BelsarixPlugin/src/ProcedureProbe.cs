@@ -2108,7 +2108,7 @@ namespace Belsarix.Plugin
         /// Divides by zoom, then offsets by the view centre. For example, zoom 2, centre (410,225)
         /// and view (20,10) give world (420,230).
         /// </summary>
-        Vector2 IViewTransform.ViewToWorld(Vector2 vieW_pos)
+        public Vector2 ViewToWorld(Vector2 vieW_pos)
         {
             float inv_zoom = ViewInvZoom;
             PointF vc = ViewCentre;

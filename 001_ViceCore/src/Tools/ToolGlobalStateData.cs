@@ -11,6 +11,11 @@ namespace Vice.Core.Tools
     {
         public bool Frozen { get; set; }
 
+        /// <summary>
+        /// The window the views live in, as the view state holds it.
+        /// </summary>
+        public System.Windows.FrameworkElement ViewRoot { get { return View.Global.ViewRoot; } }
+
         public object DragSource
         {
             get

@@ -68,8 +68,26 @@ namespace Vice.Core.Tools
             Drag,
             Keyboard,
 
-            // Other names of the layers above, as the tools and views use them.
-            Control = Selection
+            // Other names of the layers above, as the tools and views use them: global commands
+            // on the editor, text entry on the view under the cursor, actions on the selection,
+            // gestures starting on the hovered element, and drops while dragging.
+            Control = Selection,
+            Action = Editor,
+            Persistent = Editor,
+            Viewing = Editor,
+            Table = Editor,
+            MouseHover = Editor,
+            TextEntry = View,
+            Browser = Selection,
+            Library = Selection,
+            MouseGesture = Selection,
+            Structure = Selection,
+            Default = Hover,
+            Editing = Hover,
+            MouseDrag = Hover,
+            System = Hover,
+            Creation = Drag,
+            DragAndDrop = Drag
         }
 
         #endregion

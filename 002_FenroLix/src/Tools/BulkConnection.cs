@@ -3,7 +3,6 @@ using System;
 using Vice.Core;
 
 using Belsarix.Plugin;
-using Belsarix.API;
 
 namespace FenroLix.Tools
 {

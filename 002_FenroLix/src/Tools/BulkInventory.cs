@@ -845,7 +845,7 @@ namespace FenroLix.Tools
 			{
 				// Disconnect an input
 				var input = op.Source.Inputs.Where(i => i.ConnectionID == c.PinID).FirstOrDefault();
-				conn_action = new EditConnectionCommand(input, null);
+				conn_action = new EditConnectionCommand(input, (SourceViewModel)null);
 			}
 			else
 			{

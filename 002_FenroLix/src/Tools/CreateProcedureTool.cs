@@ -14,7 +14,6 @@ using Vice.Core.Tools;
 using Commands2;
 using Vice.Core.Maths;
 using Vice.Core;
-using Vice.Core.View;
 using Belsarix.Plugin;
 
 namespace FenroLix.Tools
@@ -74,8 +73,8 @@ namespace FenroLix.Tools
             CommandSequence transaction = new CommandSequence();
             transaction.Add(new BeginLibraryTransaction(Library));
 
-            // The command receives Library.MarshalObject() rather than Library itself.
-            CreateNewProcedureCommand command = new CreateNewProcedureCommand(Library.MarshalObject(), SuggestedCategory, SuggestedName);
+            // The command receives ObjectMarshal.MarshalObject(Library) rather than Library itself.
+            CreateNewProcedureCommand command = new CreateNewProcedureCommand(ObjectMarshal.MarshalObject(Library), SuggestedCategory, SuggestedName);
             transaction.Add(command);
             transaction.Add(new EndLibraryTransaction(Library));
             IssueCommand(transaction);

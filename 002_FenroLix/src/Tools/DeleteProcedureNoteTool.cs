@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using Vice.Core;
 using Vice.Core.Tools;
-using Vice.Core.View;
 using Belsarix.Plugin;
 
 namespace FenroLix.Tools

@@ -18,9 +18,7 @@ using System.Windows.Controls.Primitives;
 using Vice.Core;
 using Vice.Core.Maths;
 using Vice.Core.Tools;
-using Vice.Core.View;
 using Commands2;
-using ScriptEditing;
 
 using Belsarix.Plugin;
 
@@ -149,7 +147,7 @@ namespace FenroLix.Tools
                 {
                     // Procedures are deleted by OperatorTypeID; all deletions go in one
                     // transaction so they are undone together.
-                    DeleteProcedureCommand delete_procedure = new DeleteProcedureCommand(Library.MarshalObject(), procedure.OperatorTypeID);
+                    DeleteProcedureCommand delete_procedure = new DeleteProcedureCommand(ObjectMarshal.MarshalObject(Library), procedure.OperatorTypeID);
                     transaction.Add(delete_procedure);
                 }
                 transaction.Add(new EndLibraryTransaction(Library));

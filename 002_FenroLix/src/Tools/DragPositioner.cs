@@ -13,9 +13,7 @@ using System.Windows.Controls.Primitives;
 using Vice.Core;
 using Vice.Core.Maths;
 using Vice.Core.Tools;
-using Vice.Core.View;
 using Commands2;
-using ScriptEditing;
 
 using Belsarix.Plugin;
 

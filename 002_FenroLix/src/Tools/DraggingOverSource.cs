@@ -1,4 +1,3 @@
-using Belsarix.Lattice.Interop;
 using Belsarix.Plugin;
 using Commands2;
 using Vice.Core.Tools;

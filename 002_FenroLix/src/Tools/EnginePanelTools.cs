@@ -1,7 +1,6 @@
 using System.Linq;
 using Vice.Core;
 using Vice.Core.Tools;
-using Vice.Core.View;
 using Belsarix.Plugin;
 using Vice.Core.Common;
 namespace FenroLix.Tools

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Input;
 using Vice.Core;
 using Vice.Core.Tools;
-using Vice.Core.View;
 
 
 namespace FenroLix.Tools

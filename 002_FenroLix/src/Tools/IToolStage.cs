@@ -1,4 +1,3 @@
-using Belsarix.Geometry;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;

@@ -13,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using Vice.Core.Tools;
 using Commands2;
 using Vice.Core.Maths;
-using Vice.Core.View;
 using Vice.Core;
 using FenroLix;
 using Belsarix.Plugin;

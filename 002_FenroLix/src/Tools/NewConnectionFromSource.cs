@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Belsarix.Lattice.Interop;
 using Belsarix.Plugin;
 using Commands2;
 using Vice.Core.Tools;

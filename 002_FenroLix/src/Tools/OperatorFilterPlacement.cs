@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using Vice.Core.Tools;
-using Vice.Core.View;
 
 namespace FenroLix.Tools
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Vice.Core.Tools;
-using Vice.Core.View;
 
 namespace FenroLix.Tools
 {

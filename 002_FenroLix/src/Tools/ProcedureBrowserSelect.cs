@@ -13,7 +13,6 @@ namespace FenroLix.Tools
     using Vice.Core;
     using Vice.Core.Common;
     using Vice.Core.Tools;
-    using Vice.Core.View;
 
     [Tool.Target(typeof(OperatorProbeBase))]
     [Tool.Context(typeof(OperatorBrowser))]

@@ -3,7 +3,6 @@ using Belsarix.Plugin;
 using Vice.Core;
 using Vice.Core.Tools;
 using Vice.Core.Common;
-using Vice.Core.View;
 using System.Windows.Input;
 namespace FenroLix.Tools
 {

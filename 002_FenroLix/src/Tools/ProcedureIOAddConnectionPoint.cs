@@ -4,7 +4,6 @@ using System.Linq;
 
 using Vice.Core;
 using Vice.Core.Tools;
-using Vice.Core.View;
 
 using Commands2;
 using Belsarix.Plugin;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using Vice.Core;
 using Vice.Core.Tools;
-using Vice.Core.View;
 
 using Commands2;
 using Belsarix.Plugin;

@@ -1,6 +1,5 @@
 using Vice.Core;
 using Vice.Core.Tools;
-using Vice.Core.View;
 
 using Commands2;
 using Belsarix.Plugin;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows.Input;
 using Vice.Core;
 using Vice.Core.Tools;
-using Vice.Core.View;
 
 using Commands2;
 using Belsarix.Plugin;
@@ -94,7 +93,7 @@ namespace FenroLix.Tools
                     {
                         // Procedure outputs wired straight to the deleted input are left
                         // unconnected rather than given a constant.
-                        EditConnectionCommand connect = new EditConnectionCommand(sink.Sink, null);
+                        EditConnectionCommand connect = new EditConnectionCommand(sink.Sink, (SourceViewModel)null);
                         transaction.Add(connect);
                     }
                 }
@@ -107,7 +106,7 @@ namespace FenroLix.Tools
                     {
                         if(sink.IsConnected)
                         {
-                            EditConnectionCommand connect = new EditConnectionCommand(sink, null);
+                            EditConnectionCommand connect = new EditConnectionCommand(sink, (SourceViewModel)null);
                             transaction.Add(connect);
                             
                             // Remove constants no longer used.
@@ -128,7 +127,7 @@ namespace FenroLix.Tools
             {
                 if (output.IsConnected)
                 {
-                    EditConnectionCommand connect = new EditConnectionCommand((SinkViewModel)output, null);
+                    EditConnectionCommand connect = new EditConnectionCommand((SinkViewModel)output, (SourceViewModel)null);
                     transaction.Add(connect);
                     
                     // Remove constants no longer used.
@@ -156,7 +155,7 @@ namespace FenroLix.Tools
                                 && input.OperatorID == opID
                                 && input.ConnectionID == outputID)
                             {
-                                EditConnectionCommand connect = new EditConnectionCommand(input, null);
+                                EditConnectionCommand connect = new EditConnectionCommand(input, (SourceViewModel)null);
                                 transaction.Add(connect);
                             }
                         }
@@ -168,7 +167,7 @@ namespace FenroLix.Tools
                             && output2.OperatorID == opID
                             && output2.OperatorOutput == outputID)
                         {
-                            EditConnectionCommand connect = new EditConnectionCommand(output2.Sink, null);
+                            EditConnectionCommand connect = new EditConnectionCommand(output2.Sink, (SourceViewModel)null);
                             transaction.Add(connect);
                         }
                     }

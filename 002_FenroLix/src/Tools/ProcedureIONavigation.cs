@@ -3,7 +3,6 @@ using System.Windows;
 
 using Vice.Core;
 using Vice.Core.Tools;
-using Vice.Core.View;
 
 using Commands2;
 using Belsarix.Plugin;

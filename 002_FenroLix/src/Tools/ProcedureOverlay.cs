@@ -1,7 +1,4 @@
-using Belsarix.Geometry;
 using Belsarix.Plugin;
-using Belsarix.Resources.Helpers;
-using Belsarix.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;

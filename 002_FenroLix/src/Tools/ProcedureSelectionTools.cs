@@ -68,7 +68,6 @@ namespace Belsarix.UI
     using System.Globalization;
     using System.Linq;
     using System.Windows.Controls;
-    using Vice.Core.UI;
     using Vice.Core;
     using System.Windows;
     public class TypeToColourConverter : IValueConverter

@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using Vice.Core;
 using Vice.Core.Tools;
-using Vice.Core.View;
 
 using Belsarix.Plugin;
 

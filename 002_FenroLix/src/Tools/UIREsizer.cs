@@ -3,7 +3,6 @@ using System.Linq;
 
 using Vice.Core;
 using Vice.Core.Tools;
-using Vice.Core.View;
 
 using Belsarix.Plugin;
 using System.Windows;
