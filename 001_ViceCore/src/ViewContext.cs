@@ -43,10 +43,10 @@ namespace Vice.Core
 
             /// Tools are a stack, so each context has its own
             Tools = new ToolStack();
-            // The view is set as a View target first, then replaced or extended by the supplied
-            // targets under the same toolbox type.
-            Tools.SetTargets(Toolbox.ToolboxType.View, new IView[] { view });
-            Tools.SetTargets(Toolbox.ToolboxType.View, targets);
+            // The view and the supplied targets feed the Editor layer, which sets the stack's view;
+            // the current selection reaches the Selection layer on the first Update.
+            Tools.SetTargets(Toolbox.ToolboxType.Editor, new object[] { view }.Concat(targets).ToArray());
+            m_NewSelection = Selection != null ? Selection.ToArray() : new IInterfaceMarshal[0];
 
             HookInteraction(View as FrameworkElement, on_preview);
 

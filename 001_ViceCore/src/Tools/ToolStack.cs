@@ -105,10 +105,11 @@ namespace Vice.Core.Tools
                         {
                             if (type == Toolbox.ToolboxType.Hover)
                             {
-                                // Hover tools see the selection and view targets as context; drag
-                                // tools keep their targets but get the new hover targets as
-                                // context.
-                                HoverTools.SetTargets(targets, SelectionTools.GetMarshalledTargets().Concat(ViewTools.GetMarshalledTargets()));
+                                // View and hover tools act on what is under the cursor; hover tools
+                                // see the selection and editor targets as context; drag tools keep
+                                // their targets but get the new hover targets as context.
+                                ViewTools.SetTargets(targets, EditorTools.GetMarshalledTargets());
+                                HoverTools.SetTargets(targets, SelectionTools.GetMarshalledTargets().Concat(EditorTools.GetMarshalledTargets()));
                                 DragTools.SetTargets(DragTools.GetMarshalledTargets(), targets);
                             }
                             else
@@ -132,7 +133,7 @@ namespace Vice.Core.Tools
                     }
                     break;
                 case Toolbox.ToolboxType.Editor:
-                    EditorTools.SetTargets(targets, new object[0]);
+                    EditorTools.SetTargets(targets, targets);
                     ViewTools.SetTargets(ViewTools.GetMarshalledTargets(), targets);
                     // The first IView among the editor targets becomes the view, or null when
                     // there is none, and every toolbox except the editor's is told.
@@ -143,8 +144,8 @@ namespace Vice.Core.Tools
                     SelectionTools.SetTargets(SelectionTools.GetMarshalledTargets(), targets);
                     break;
                 case Toolbox.ToolboxType.Selection:
-                    SelectionTools.SetTargets(targets, ViewTools.GetMarshalledTargets());
-                    HoverTools.SetTargets(HoverTools.GetMarshalledTargets(), targets.Concat(ViewTools.GetMarshalledTargets()));
+                    SelectionTools.SetTargets(targets.Concat(EditorTools.GetMarshalledTargets()), EditorTools.GetMarshalledTargets());
+                    HoverTools.SetTargets(HoverTools.GetMarshalledTargets(), targets.Concat(EditorTools.GetMarshalledTargets()));
                     break;
                 case Toolbox.ToolboxType.Keyboard:
                     KeyboardTools.SetTargets(targets, new object[0]);
@@ -421,7 +422,7 @@ namespace Vice.Core.Tools
 
             // The following sets the delta to be measured in 'document' space
             // by compensating for the view zoom
-            var view_transform = ViewTools.GetMarshalledTargets().
+            var view_transform = EditorTools.GetMarshalledTargets().
                 Where(im => im.GetInterface() is IViewTransform).
                 Select(im => (IViewTransform)im.GetInterface()).
                 FirstOrDefault();

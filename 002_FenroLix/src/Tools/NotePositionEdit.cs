@@ -7,7 +7,7 @@ using Belsarix.Plugin;
 
 namespace FenroLix.Tools
 {
-  [Tool.Context(Toolbox.ToolboxType.Selection)]
+  [Tool.Context(Toolbox.ToolboxType.Default)]
   [Tool.Context(typeof(ProcedureEditor))]
   [Tool.Target(typeof(ProcedureNote))]
   class NotePositionEdit : MarqueeSelect

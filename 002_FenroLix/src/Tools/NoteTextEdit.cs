@@ -9,7 +9,7 @@ namespace FenroLix.Tools
 {
   [Tool.Target(typeof(ProcedureAnnotationPositioningHandle))]
   [Tool.Context(typeof(ProcedureEditor))]
-  [Tool.Context(Toolbox.ToolboxType.Selection)]
+  [Tool.Context(Toolbox.ToolboxType.Default)]
   class NoteTextEdit : Augmenter
   {
     ProcedureAnnotationPositioningHandle FirstHandle

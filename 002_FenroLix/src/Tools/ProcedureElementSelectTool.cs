@@ -114,6 +114,7 @@ namespace FenroLix.Tools
 
     [Tool.Target(typeof(ProcedureProbe))]
     [Tool.Context(Toolbox.ToolboxType.View)]
+    [Tool.Context(typeof(ProcedureEditor))]
     class Deselect : Augmenter
     {
         /// <summary>
