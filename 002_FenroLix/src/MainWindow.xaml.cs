@@ -1218,6 +1218,8 @@ namespace FenroLix
             string version_source = BelsarixVersion.Source;
             string app_id = "FenroLix";
             app_id += "." + BelsarixVersion.Configuration;
+            // Null (nothing posted) when the AnalyticsAddress setting of FenroLix.exe.config is empty.
+            m_Analytics = HttpAnalytics.FromSettings();
             m_Analytics?.Start( app_name, app_id, version_num, version_source );
 
             // Records the exception type name, plus its message when there is one. The event is
