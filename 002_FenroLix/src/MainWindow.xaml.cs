@@ -607,15 +607,35 @@ namespace FenroLix
                     {
                         m_UniverseAnalysis.DiagnosticHighlightChanged += UniverseAnalysis_DiagnosticHighlightChanged;
                     }
+                    NPC("UniverseAnalysis");
                 }
             }
         }
 
+        /// <summary>
+        /// Analyses the main entity (the last one added to a universe) and shows its analysis.
+        /// </summary>
         public ICommand UniverseAnalysisCommand
         {
             get
             {
-                return null;
+                return new AnalyseCommand(this);
+            }
+        }
+
+        class AnalyseCommand : ICommand
+        {
+            MainWindow m_Window;
+            public AnalyseCommand(MainWindow window) { m_Window = window; }
+            public event EventHandler CanExecuteChanged { add { } remove { } }
+            public bool CanExecute(object parameter) { return true; }
+            public void Execute(object parameter)
+            {
+                if (m_Window.m_MainEntity != null)
+                {
+                    m_Window.m_MainEntity.Analyse();
+                    m_Window.UniverseAnalysis = m_Window.m_MainEntity.Analysis;
+                }
             }
         }
 
