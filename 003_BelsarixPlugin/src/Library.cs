@@ -133,7 +133,7 @@ namespace Belsarix.Plugin
       }
       if (child is OperatorInspection)
       {
-        Directory = (OperatorInspection)child;
+        Directory = null;
         NPC("Directory");
       }
     }
