@@ -76,9 +76,9 @@ namespace Vice.Core.Tools
         /// </summary>
         public void SetTargets(Toolbox.ToolboxType type, params object[] targets)
         {
-            // Setting one layer's targets also passes them down as the context of the next layer
-            // (Editor to View, View to Selection, Selection to Hover), so each toolbox sees the
-            // targets of the layer above.
+            // Setting one layer's targets also passes them down as context: the editor's targets
+            // (the view and what it shows) are the context of the View, Selection and Hover
+            // layers, and the selection is the Hover layer's context too.
             switch (type)
             {
                 case Toolbox.ToolboxType.Hover:
