@@ -2178,6 +2178,7 @@ namespace FenroLix
             m_OperatorBrowserUI.Update();
             m_DragSourceDisplayUI.Update();
             m_EnginePanelUI.Update();
+            m_EntityAnalysisPanelUI.Update();
             m_MenuPanelUI.Update();
             m_PropertyCollection.Update();
 

@@ -85,7 +85,7 @@ namespace FenroLix.Tools
 
         public override bool MouseUp(MouseButton button, Point pos)
         {
-            if(button == MouseButton.Left && m_Translate != null)
+            if(button == MouseButton.Left)
             {
                 m_Translate = null;
                 Freeze(false);
