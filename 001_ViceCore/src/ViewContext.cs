@@ -74,16 +74,15 @@ namespace Vice.Core
         }
 
         /// <summary>
-        /// Each context applies pending selection before its tools update, so tools see the new
-        /// Control targets in the same tick.
+        /// Every context applies its pending selection before any tools update, so tools see the
+        /// new Control targets in the same tick.
         /// </summary>
         public static void UpdateAll(float dt)
         {
             foreach(var vc in Vice.Core.View.Global.Views)
-            {
                 vc.Update(dt);
+            foreach(var vc in Vice.Core.View.Global.Views)
                 vc.Tools.Update(dt);
-            }
         }
 
         public void Update(float dt)

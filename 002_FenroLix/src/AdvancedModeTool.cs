@@ -169,11 +169,15 @@ namespace FenroLix
 	public class DevelopmentPanelTextEntry : Augmenter
 	{
 		/// <summary>
-		/// Letters, digits, space, return, delete and backspace count as typing; claiming them
-		/// keeps tool shortcuts out of text fields.
+		/// Letters, digits, space, return, delete and backspace count as typing while a text box in
+		/// this panel has keyboard focus; claiming them keeps tool shortcuts out of text fields.
 		/// </summary>
 		private bool IsTextEntryKey(Key key)
 		{
+			if (!IsTextEntry(GetContexts<DevelopmentPanel>().First()))
+			{
+				return false;
+			}
 			if (key >= Key.A && key <= Key.Z || key >= Key.D0 && key <= Key.D9)
 			{
 				return true;
@@ -183,6 +187,15 @@ namespace FenroLix
 				return true;
 			}
 			return false;
+		}
+
+		/// <summary>
+		/// True while a text box inside the given panel has keyboard focus.
+		/// </summary>
+		internal static bool IsTextEntry(System.Windows.Media.Visual panel)
+		{
+			var text_box = Keyboard.FocusedElement as System.Windows.Controls.TextBox;
+			return text_box != null && panel.IsAncestorOf(text_box);
 		}
 
 		/// <summary>
@@ -219,6 +232,10 @@ namespace FenroLix
 	{
 		private bool IsTextEntryKey(Key key)
 		{
+			if (!DevelopmentPanelTextEntry.IsTextEntry(GetContexts<EnginePanel>().First()))
+			{
+				return false;
+			}
 			if (key >= Key.A && key <= Key.Z || key >= Key.D0 && key <= Key.D9)
 			{
 				return true;

@@ -137,6 +137,9 @@ namespace Belsarix.Plugin
 
 		protected override bool Execute()
 		{
+			// The files go to the undo store, on a redo as on the first run (the restore's
+			// constructor moved them there then).
+			((RestoreProcedureCommand)Opposite).SaveFiles();
 			DeleteFiles();
 			return base.Execute();
 		}

@@ -122,7 +122,7 @@ namespace Belsarix.Plugin
 			return base.Execute();
 		}
 
-		private void SaveFiles()
+		internal void SaveFiles()
 		{
 			if (m_StoredFiles.Count != m_Files.Count)
 			{

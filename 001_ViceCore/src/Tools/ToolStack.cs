@@ -109,7 +109,7 @@ namespace Vice.Core.Tools
                                 // see the selection and editor targets as context; drag tools keep
                                 // their targets but get the new hover targets as context.
                                 ViewTools.SetTargets(targets, EditorTools.GetMarshalledTargets());
-                                HoverTools.SetTargets(targets, SelectionTools.GetMarshalledTargets().Concat(EditorTools.GetMarshalledTargets()));
+                                HoverTools.SetTargets(targets, SelectionTools.GetMarshalledTargets());
                                 DragTools.SetTargets(DragTools.GetMarshalledTargets(), targets);
                             }
                             else
@@ -145,7 +145,10 @@ namespace Vice.Core.Tools
                     break;
                 case Toolbox.ToolboxType.Selection:
                     SelectionTools.SetTargets(targets.Concat(EditorTools.GetMarshalledTargets()), EditorTools.GetMarshalledTargets());
-                    HoverTools.SetTargets(HoverTools.GetMarshalledTargets(), targets.Concat(EditorTools.GetMarshalledTargets()));
+                    // The hover tools stay in place while a drag is under way; ResetDrag passes
+                    // the new selection on when it ends.
+                    if (!m_IsDragging)
+                        HoverTools.SetTargets(HoverTools.GetMarshalledTargets(), SelectionTools.GetMarshalledTargets());
                     break;
                 case Toolbox.ToolboxType.Keyboard:
                     KeyboardTools.SetTargets(targets, new object[0]);
@@ -350,13 +353,14 @@ namespace Vice.Core.Tools
 
         /// <summary>
         /// Clearing drag targets runs while m_IsDragging may still be true, so the hover branch of
-        /// SetTargets is not taken.
+        /// SetTargets is not taken. The hover tools then see any selection made during the drag.
         /// </summary>
         internal void ResetDrag()
         {
             SetTargets(Toolbox.ToolboxType.Drag, new object[0]);
             m_IsDragging = false;
             m_IsButtonDown = false;
+            HoverTools.SetTargets(HoverTools.GetMarshalledTargets(), SelectionTools.GetMarshalledTargets());
         }
 
         public bool Wheel(float amount)

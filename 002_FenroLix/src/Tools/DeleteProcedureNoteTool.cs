@@ -33,14 +33,14 @@ namespace FenroLix.Tools
     }
 
 
-    public override bool Release(Key key, Point pos)
+    public override bool Press(Key key, Point pos)
     {
       if (key == Key.Delete && Note != null)
       {
         DeleteNote();
         return true;
       }
-      return base.Release(key, pos);
+      return base.Press(key, pos);
     }
     void DeleteNote()
     {

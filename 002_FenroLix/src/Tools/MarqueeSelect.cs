@@ -29,6 +29,16 @@ namespace FenroLix.Tools
     private bool m_IsActive;
     private List<ProcedureElementProbe> m_Hilighted = new List<ProcedureElementProbe>();
 
+    /// <summary>
+    /// Over an element the right release is left to Select, which selects the element before the
+    /// menu opens; over empty space this tool opens it.
+    /// </summary>
+    public override bool MouseUp(MouseButton button, Point pos)
+    {
+      if (button == MouseButton.Right && FindTools<Select>().Any())
+        return false;
+      return base.MouseUp(button, pos);
+    }
 
     public override bool BeginDrag(MouseButton button, Point pos)
     {
