@@ -6,7 +6,8 @@
 // Usage:   BelsarixEngineStandIn.exe [port] [proceduresFolder]
 //    or:   BelsarixEngineStandIn.exe -port=N -dir=PATH
 // Defaults: port 1942, folder ./Procedures (created if missing). It runs until killed, serving one
-// editor connection at a time and starting each afresh from the folder.
+// editor connection at a time and starting each afresh from the folder. Standard input takes the
+// engine's own requests to the editor, one a line: show <procedure type ID>, sidekick on|off, save.
 // The operator catalogue is operators.txt beside the program. Procedures are the *.proc files
 // under the folder (<Category>/<Category>.<Name>.proc) in the stand-in's text format (Model.cs).
 using System;
@@ -333,7 +334,7 @@ namespace Belsarix.EngineStandIn
 		/// <summary>
 		/// Keeps a bond the editor created. Its OperatorInspection is the cue for the catalogue and
 		/// the rest of the tree; a procedure's element container is filled with exactly the elements
-		/// the ProcedureProbe announced.
+		/// the ProcedureProbe announced, between MNotifyPopulationBegin(count) and MNotifyPopulationEnd.
 		/// </summary>
 		void AddedByEditor(Node parent, BodyReader reader)
 		{
@@ -352,8 +353,10 @@ namespace Belsarix.EngineStandIn
 			else if (elements != null)
 			{
 				proc.Containers[type] = node;
+				Send(node, "MNotifyPopulationBegin", w => w.Write(elements.Count()));
 				foreach (Element element in elements)
 					element.Node = Add(node, element.BondType, element.Write, element);
+				Send(node, "MNotifyPopulationEnd");
 			}
 		}
 
@@ -486,7 +489,7 @@ namespace Belsarix.EngineStandIn
 					break;
 				case "MCategoryChanged": Model<Procedure>(target).Category = reader.ReadString(); break;
 				case "MFilePathChanged": Model<Procedure>(target).Path = reader.ReadString(); break;
-				case "MDescriptionChanged": Model<Pin>(target).Description = reader.ReadString(); break;
+				case "MDescriptionChanged": Model<Pin>(target).Describe(reader.ReadString()); break;
 				case "MDataValueSet": Model<Constant>(target).Value = Value.Read(reader); break;
 				case "MCreateNewProcedure": CreateProcedure(reader.ReadInt32(), reader.ReadString(), reader.ReadString()); break;
 				case "MRemoveProcedure":
@@ -766,6 +769,23 @@ namespace Belsarix.EngineStandIn
 			var engine = new EngineStandIn(port, dir) { Log = Console.Out };
 			engine.Start();
 			Console.WriteLine("Belsarix engine stand-in on 127.0.0.1:{0}, procedures in {1}", engine.Port, engine.ProceduresDirectory);
+			for (string line; (line = Console.ReadLine()) != null;)
+			{
+				string[] words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+				string request = string.Join(" ", words);
+				bool sent = true;
+				if (words.Length == 2 && words[0] == "show" && int.TryParse(words[1], out int type_id))
+					sent = engine.ShowProcedure(type_id);
+				else if (request == "sidekick on" || request == "sidekick off")
+					sent = engine.SetSidekickMode(request == "sidekick on");
+				else if (request == "save")
+					sent = engine.RequestSave();
+				else if (request.Length > 0)
+					Console.WriteLine("requests, one a line: show <procedure type ID> | sidekick on | sidekick off | save");
+				if (!sent)
+					Console.WriteLine("not sent: no editor connected");
+			}
+			// Input closed: serve on until killed.
 			Thread.Sleep(Timeout.Infinite);
 		}
 	}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Belsarix.EngineStandIn
 {
@@ -65,6 +66,7 @@ namespace Belsarix.EngineStandIn
 	/// <summary>
 	/// An input or output of an operator type or a procedure. DataType is the DataType enum number;
 	/// a procedure output's source is (operator, output), (constant, 0) or (0, procedure input).
+	/// Metadata holds the editor's {key, value} pairs, values in DataValue's text form.
 	/// </summary>
 	public sealed class Pin : Element
 	{
@@ -75,6 +77,7 @@ namespace Belsarix.EngineStandIn
 		public int SourceA;
 		public int SourceB;
 		public Value Default;
+		public readonly List<string[]> Metadata = new List<string[]>();
 
 		public override string BondType { get { return IsOutput ? "ProcedureOutputProbe" : "ProcedureInputProbe"; } }
 
@@ -104,6 +107,27 @@ namespace Belsarix.EngineStandIn
 			pin.Name = text.Str();
 			pin.Description = text.Str();
 			return pin;
+		}
+
+		/// <summary>
+		/// Takes MDescriptionChanged's string apart as the editor's reader does: the description,
+		/// then "|Default=value" (absent for the type's default) and "|key=value" pairs; a bar in
+		/// the text or a value is escaped as "\|".
+		/// </summary>
+		public void Describe(string description_ex)
+		{
+			string[] parts = Regex.Split(description_ex, @"(?<!\\)\|").Select(p => p.Replace("\\|", "|")).ToArray();
+			Description = parts[0];
+			Default = null;
+			Metadata.Clear();
+			foreach (string pair in parts.Skip(1))
+			{
+				int equals = pair.IndexOf('=');
+				if (pair.Substring(0, equals) == "Default")
+					Default = Value.Parse(Value.KindOfDataType(DataType), pair.Substring(equals + 1));
+				else
+					Metadata.Add(new[] { pair.Substring(0, equals), pair.Substring(equals + 1) });
+			}
 		}
 	}
 
@@ -214,8 +238,9 @@ namespace Belsarix.EngineStandIn
 	/// The stand-in's model of one procedure, and its .proc text file: a first line
 	/// "format BelsarixEngineStandIn 1", then tab-separated lines
 	///   type typeId | category text | name text | resource T/F
-	///   input id DataType name description
+	///   input id DataType name description [default value fields]
 	///   output id DataType name description sourceA sourceB
+	///   meta input|output id key value
 	///   operator id typeId | link operatorId inputId sourceA sourceB
 	///   constant id kind fields...
 	/// (DataType and kind by name, e.g. Float; value fields as Value.ToText writes them).
@@ -294,7 +319,12 @@ namespace Belsarix.EngineStandIn
 					case "category": proc.Category = text.Str(); break;
 					case "name": proc.Name = text.Str(); break;
 					case "resource": proc.IsResource = text.Next() == "T"; break;
-					case "input": proc.Inputs.Add(Pin.Parse(text, false)); break;
+					case "input":
+						Pin input = Pin.Parse(text, false);
+						if (text.More)
+							input.Default = Value.FromText(Value.KindOfDataType(input.DataType), text);
+						proc.Inputs.Add(input);
+						break;
 					case "output":
 						Pin output = Pin.Parse(text, true);
 						output.SourceA = text.Int();
@@ -306,6 +336,11 @@ namespace Belsarix.EngineStandIn
 						int op_id = text.Int();
 						proc.Operators.First(op => op.Id == op_id).Links.Add(new[] { text.Int(), text.Int(), text.Int() });
 						break;
+					case "meta":
+						List<Pin> pins = text.Next() == "output" ? proc.Outputs : proc.Inputs;
+						int pin_id = text.Int();
+						pins.First(p => p.Id == pin_id).Metadata.Add(new[] { text.Str(), text.Str() });
+						break;
 					case "constant": proc.Constants.Add(new Constant { Id = text.Int(), Value = Value.FromText(text) }); break;
 					default: throw new InvalidDataException(path + ": unknown line " + line);
 				}
@@ -316,8 +351,15 @@ namespace Belsarix.EngineStandIn
 		public void Save(string path)
 		{
 			var lines = new List<string> { Format, TextFields.Line("type", TypeId), TextFields.Line("category", Category), TextFields.Line("name", Name), TextFields.Line("resource", IsResource) };
-			Inputs.ForEach(pin => lines.Add(TextFields.Line("input", pin.Id, pin.TypeName, pin.Name, pin.Description)));
+			foreach (Pin pin in Inputs)
+			{
+				var tokens = new List<string> { TextFields.Line("input", pin.Id, pin.TypeName, pin.Name, pin.Description) };
+				pin.Default?.ToText(tokens, false);
+				lines.Add(string.Join("\t", tokens));
+			}
 			Outputs.ForEach(pin => lines.Add(TextFields.Line("output", pin.Id, pin.TypeName, pin.Name, pin.Description, pin.SourceA, pin.SourceB)));
+			foreach (Pin pin in Inputs.Concat(Outputs))
+				pin.Metadata.ForEach(pair => lines.Add(TextFields.Line("meta", pin.IsOutput ? "output" : "input", pin.Id, pair[0], pair[1])));
 			Operators.ForEach(op => lines.Add(TextFields.Line("operator", op.Id, op.TypeId)));
 			Operators.ForEach(op => op.Links.ForEach(link => lines.Add(TextFields.Line("link", op.Id, link[0], link[1], link[2]))));
 			foreach (Constant constant in Constants)

@@ -244,9 +244,10 @@ namespace Belsarix.EngineStandIn
 			return new Value(kind, kind.Shape.Select(c => FieldFromText(c, text)).ToArray());
 		}
 
-		public void ToText(List<string> tokens)
+		public void ToText(List<string> tokens, bool with_kind = true)
 		{
-			tokens.Add(Type.Name);
+			if (with_kind)
+				tokens.Add(Type.Name);
 			foreach (object field in Fields)
 			{
 				if (field is List<Value> list)
@@ -259,6 +260,39 @@ namespace Belsarix.EngineStandIn
 					tokens.Add(TextFields.Token(field));
 				}
 			}
+		}
+
+		/// <summary>
+		/// Reads the editor's text form (DataValue.ToString): fields joined by commas, a bool True or
+		/// False, a BColour eight hex digits, a string as it is, a list "typeId:length:text" per item.
+		/// </summary>
+		public static Value Parse(Kind kind, string text)
+		{
+			if (kind.Shape == "s")
+				return new Value(kind, text);
+			if (kind.Shape == "L")
+			{
+				var list = new List<Value>();
+				for (int at = 0, colon1, colon2, length; at < text.Length; at = colon2 + 1 + length)
+				{
+					colon1 = text.IndexOf(':', at);
+					colon2 = text.IndexOf(':', colon1 + 1);
+					length = int.Parse(text.Substring(colon1 + 1, colon2 - colon1 - 1), s_Invariant);
+					list.Add(Parse(KindOfTypeId(int.Parse(text.Substring(at, colon1 - at), s_Invariant)), text.Substring(colon2 + 1, length)));
+				}
+				return new Value(kind, list);
+			}
+			string[] parts = text.Split(',');
+			return new Value(kind, kind.Shape.Select((shape, i) =>
+			{
+				switch (shape)
+				{
+					case 'i': return int.Parse(parts[i], kind.Name == "BColour" ? NumberStyles.HexNumber : NumberStyles.Integer, s_Invariant);
+					case 'u': return uint.Parse(parts[i], s_Invariant);
+					case 'f': return float.Parse(parts[i], s_Invariant);
+					default: return (object)bool.Parse(parts[i]);
+				}
+			}).ToArray());
 		}
 
 		static object ReadField(char shape, BinaryReader reader)
