@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -11,8 +10,7 @@ namespace FenroLix.Tests
 {
 	/// <summary>
 	/// The editor's root as FenroLix joins it (BelsarixRoot, RemoteEditor set), with the test as the
-	/// engine's end of the connection. Under Mono the engine's Library cannot be built (see README),
-	/// so these jobs are driven with raw frames rather than through the engine stand-in.
+	/// engine's end of the connection, playing the engine's requests as raw frames.
 	/// </summary>
 	public class RemoteEditorTests
 	{
@@ -31,7 +29,8 @@ namespace FenroLix.Tests
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			var editor = new RecordingEditor();
-			var root = new BelsarixRoot(Path.GetTempPath(), 0, 0, false) { RemoteEditor = editor };
+			var root = EngineSession.NewRoot();
+			root.RemoteEditor = editor;
 			try
 			{
 				Assert.True(root.Start(BondRole.Server, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Belsarix.EngineStandIn;
+using Belsarix.Plugin;
+using Commands2;
+using Vice.Core;
+using Vice.Core.Tools;
+
+namespace FenroLix.Tests
+{
+	/// <summary>
+	/// The engine stand-in run in-process on a free loopback port over a temp procedures folder,
+	/// and the editor's BelsarixRoot started as MainWindow starts it, pumped until the library and
+	/// its procedures have arrived. Commands are issued and undone as the tools do.
+	/// </summary>
+	sealed class EngineSession : IDisposable
+	{
+		static EngineSession()
+		{
+			// Under Mono, registering the plug-in's types (the first BelsarixRoot) before
+			// ProcedureProbe has loaded marks it as failed, and the library could never be built.
+			new ProcedureProbe();
+		}
+
+		/// <summary>
+		/// Every test root is made here, so the type load above runs before the first one.
+		/// </summary>
+		public static BelsarixRoot NewRoot()
+		{
+			return new BelsarixRoot(null, 0, 0, true);
+		}
+
+		public readonly string Folder = Path.Combine(Path.GetTempPath(), "FenroLixTests", Path.GetRandomFileName());
+		public readonly EngineStandIn Engine;
+		public readonly BelsarixRoot Root = NewRoot();
+		public Library Library { get { return Root.GetLibrary(); } }
+		public OperatorInspection Directory { get { return Library.Directory; } }
+
+		/// <summary>
+		/// Files are name => lines after the format line.
+		/// </summary>
+		public EngineSession(params string[][] procedures)
+		{
+			System.IO.Directory.CreateDirectory(Folder);
+			foreach (string[] lines in procedures)
+				File.WriteAllLines(Path.Combine(Folder, lines[0]), new[] { "format\tBelsarixEngineStandIn\t1" }.Concat(lines.Skip(1).Select(l => l.Replace(' ', '\t').Replace('_', ' '))));
+			// xunit runs a shadow copy of the assemblies, without the catalogue beside them.
+			Engine = new EngineStandIn(0, Folder) { OperatorsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "operators.txt") };
+			Engine.Start();
+			Root.Start(BondRole.Server, "127.0.0.1", Engine.Port);
+			PumpUntil(() => Library != null && Directory != null && Directory.Operators.Count > 0 && Directory.Procedures.Count == procedures.Length);
+		}
+
+		/// <summary>
+		/// Stands for the tool that issues a job's commands: Tool.IssueCommand opens, closes and
+		/// executes them and records them in the history that undo and redo use.
+		/// </summary>
+		class Issuer : Augmenter
+		{
+			public Issuer(CommandHistory history)
+			{
+				typeof(Tool).GetMethod("SetHistory", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { history });
+			}
+
+			public bool Issue(CommandSequence commands)
+			{
+				return IssueCommand(commands);
+			}
+		}
+
+		ICommandExecution m_Last;
+
+		/// <summary>
+		/// Issues the commands as one transaction of the given library ward, as the tools do, and
+		/// pumps until the engine has answered.
+		/// </summary>
+		public void Issue(Bond ward, params Command[] commands)
+		{
+			var sequence = new CommandSequence();
+			sequence.Add(new BeginLibraryTransaction(ward));
+			foreach (Command command in commands)
+				sequence.Add(command);
+			sequence.Add(new EndLibraryTransaction(ward));
+			if (!new Issuer(new CommandHistory()).Issue(sequence))
+				throw new InvalidOperationException("not issued");
+			m_Last = sequence;
+			Settle();
+		}
+
+		/// <summary>
+		/// The last issue undone or redone as CommandHistory.Undo and Redo do it, less their
+		/// TidyEditorState, which clears WPF keyboard focus and selections (no WPF under Mono).
+		/// </summary>
+		public void Undo()
+		{
+			Run(m_Last.EnumerateUndoCommands(), DirtyFlag.Operation.Undo);
+		}
+
+		public void Redo()
+		{
+			Run(m_Last.EnumerateDoCommands(), DirtyFlag.Operation.Redo);
+		}
+
+		void Run(IEnumerable<Command> commands, DirtyFlag.Operation operation)
+		{
+			var execute = typeof(Command).GetMethod("Execute", BindingFlags.NonPublic | BindingFlags.Instance);
+			foreach (Command command in commands)
+			{
+				command.ReleaseTargets();
+				execute.Invoke(command, null);
+			}
+			foreach (Command command in commands)
+				command.Dirty(operation);
+			Settle();
+		}
+
+		/// <summary>
+		/// Pumps until the library's edit transaction has come back closed.
+		/// </summary>
+		public void Settle()
+		{
+			PumpUntil(() => !Library.IsEditInProgress);
+		}
+
+		public void PumpUntil(Func<bool> condition)
+		{
+			Wire.PumpUntil(condition, Root.Process);
+		}
+
+		public void Dispose()
+		{
+			Root.Stop();
+			Engine.Stop();
+		}
+	}
+}
