@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -69,6 +70,22 @@ namespace FenroLix.Tests
 			{
 				return IssueCommand(commands);
 			}
+
+			public void Edit(PropertyEditingCommand command, object value)
+			{
+				BeginCommand(command);
+				command.ApplyEdit(value);
+				EndCommand(command);
+			}
+		}
+
+		/// <summary>
+		/// A property edited as TextBoxEditing does it: the command begins on focus, the converted
+		/// text is applied and the command ends when focus leaves.
+		/// </summary>
+		public void Edit(object target, string property, object value)
+		{
+			new Issuer(new CommandHistory()).Edit(new PropertyEditingCommand(ObjectMarshal.MarshalObject(target), new[] { property }), value);
 		}
 
 		ICommandExecution m_Last;
@@ -79,10 +96,14 @@ namespace FenroLix.Tests
 		/// </summary>
 		public void Issue(Bond ward, params Command[] commands)
 		{
+			Issue(ward, sequence => { foreach (Command command in commands) sequence.Add(command); });
+		}
+
+		public void Issue(Bond ward, Action<CommandSequence> add_commands)
+		{
 			var sequence = new CommandSequence();
 			sequence.Add(new BeginLibraryTransaction(ward));
-			foreach (Command command in commands)
-				sequence.Add(command);
+			add_commands(sequence);
 			sequence.Add(new EndLibraryTransaction(ward));
 			if (!new Issuer(new CommandHistory()).Issue(sequence))
 				throw new InvalidOperationException("not issued");
@@ -118,11 +139,24 @@ namespace FenroLix.Tests
 		}
 
 		/// <summary>
-		/// Pumps until the library's edit transaction has come back closed.
+		/// Pumps until the engine has echoed the end of the library's edit transaction.
 		/// </summary>
-		public void Settle()
+		void Settle()
 		{
-			PumpUntil(() => !Library.IsEditInProgress);
+			bool ended = false;
+			PropertyChangedEventHandler on_change = (sender, e) => ended |= e.PropertyName == "IsEditInProgress" && !Library.IsEditInProgress;
+			((INotifyPropertyChanged)Library).PropertyChanged += on_change;
+			PumpUntil(() => ended);
+			((INotifyPropertyChanged)Library).PropertyChanged -= on_change;
+		}
+
+		/// <summary>
+		/// Library.Save as the save tool starts it, pumped until every procedure is written.
+		/// </summary>
+		public void Save()
+		{
+			Library.Save();
+			PumpUntil(() => !Library.IsSaving);
 		}
 
 		public void PumpUntil(Func<bool> condition)

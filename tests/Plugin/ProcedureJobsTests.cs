@@ -69,5 +69,125 @@ namespace FenroLix.Tests
 				Assert.Equal("Twice", session.Directory.FindProcedure(5002).ProcedureName);
 			}
 		}
+	
+		/// <summary>
+		/// Opening a procedure for editing brings its inputs, outputs, operators, constants and
+		/// connections, and counts them in the loading statistics.
+		/// </summary>
+		[Fact]
+		public void AnOpenedProcedureHoldsItsElementsAndConnections()
+		{
+			using (var session = new EngineSession(Crate))
+			{
+				var crate = session.Directory.FindProcedure(5001);
+				crate.Ensure(ProcedureIs.Editable);
+				Assert.Equal("Size", crate.Inputs.Cast<ProcedureInputProbe>().Single().Name);
+				Assert.Equal("Model", crate.Outputs.Cast<ProcedureOutputProbe>().Single().Name);
+				var box = crate.Operators.Cast<ProcedureOperatorProbe>().Single();
+				Assert.Equal(1002, box.OperatorTypeID);
+				Assert.True(box.Inputs[0].IsConnectedToInput);
+				Assert.Equal(1, box.Inputs[0].SourceID);
+				Assert.True(box.Inputs[1].IsConnectedToConstant);
+				Assert.Equal(2, crate.Constants.Cast<ProcedureConstantProbe>().Single().ConstantID);
+				var stats = session.Directory.LoadedStats;
+				// The last container's end of population may follow its elements by a pump.
+				session.PumpUntil(() => stats.ProcedureConstantCount > 0);
+				Assert.Equal(new[] { 1, 1, 1, 1 }, new[] { stats.ProcedureInputCount, stats.ProcedureOutputCount, stats.ProcedureOperatorCount, stats.ProcedureConstantCount });
+			}
+		}
+	
+		/// <summary>
+		/// An operator added from the catalogue, connected to another's output, then the other
+		/// deleted as BulkDelete does it: the model follows each step and the saved file holds
+		/// the result.
+		/// </summary>
+		[Fact]
+		public void OperatorsAreAddedConnectedAndDeleted()
+		{
+			using (var session = new EngineSession(Crate))
+			{
+				var crate = session.Directory.FindProcedure(5001);
+				crate.Ensure(ProcedureIs.Editable);
+				var box = crate.Operators.Cast<ProcedureOperatorProbe>().Single();
+				var add = new AddOperatorToProcedureCommand(crate, session.Directory.FindOperator(1003), false);
+				session.Issue(crate, add);
+				var translate = crate.Operators.Cast<ProcedureOperatorProbe>().Single(op => op.OperatorID == add.OperatorID);
+				Assert.Equal(1003, translate.OperatorTypeID);
+
+				session.Issue(crate, new EditConnectionCommand(translate.Inputs[0], box.Outputs[0]));
+				Assert.True(translate.Inputs[0].IsConnectedToOperator);
+				Assert.Equal(box.OperatorID, translate.Inputs[0].OperatorID);
+
+				session.Issue(crate, sequence => new FenroLix.Tools.BulkInventory(crate, new[] { box }).AddDeleteAction(sequence));
+				Assert.Equal(new[] { add.OperatorID }, crate.Operators.Cast<ProcedureOperatorProbe>().Select(op => op.OperatorID));
+				// The input it fed is given a default constant in its place.
+				Assert.True(translate.Inputs[0].IsConnectedToConstant);
+
+				session.Save();
+				string[] lines = File.ReadAllLines(crate.ProcedureFilePath);
+				Assert.Contains("operator\t" + add.OperatorID + "\t1003", lines);
+				Assert.DoesNotContain(lines, line => line.StartsWith("operator\t1\t"));
+			}
+		}
+
+		/// <summary>
+		/// An input and an output added as ProcedureIOAddInput and ProcedureIOAddOutput add them;
+		/// the input's description and default reach the file in their own places.
+		/// </summary>
+		[Fact]
+		public void InputsAndOutputsAreAdded()
+		{
+			using (var session = new EngineSession(Twice))
+			{
+				var twice = session.Directory.FindProcedure(5002);
+				twice.Ensure(ProcedureIs.Editable);
+				int input_id = twice.Inputs.GenerateNewID();
+				int output_id = twice.Outputs.GenerateNewID();
+				session.Issue(twice, new AddProcedureInputCommand(twice, input_id, "new input", DataType.Vector3, -1));
+				var constant = new AddConstantCommand(twice, new DataValue(DataType.Float));
+				session.Issue(twice, new AddProcedureOutputCommand(twice, output_id, "new output", DataType.Float, -1), constant,
+					new EditConnectionCommand(twice, 0, output_id, constant.NewConstantID));
+				Assert.Equal(new[] { "X", "new input" }, twice.Inputs.Cast<ProcedureInputProbe>().Select(i => i.Name));
+				var output = twice.Outputs.Cast<ProcedureOutputProbe>().Single(o => o.ConnectionID == output_id);
+				Assert.True(output.IsConnectedToConstant);
+
+				twice.SetDefaultValue(input_id, new Vice.Core.Maths.Vector3(2, 3, 4));
+				twice.Inputs.Cast<ProcedureInputProbe>().Last().Description = "Edge | lengths";
+				session.Save();
+				Assert.Contains("input\t" + input_id + "\tVector3\tnew input\tEdge | lengths\t2\t3\t4", File.ReadAllLines(twice.ProcedureFilePath));
+			}
+		}
+	
+		/// <summary>
+		/// A renamed procedure is saved under its new name: the file in the folder holds it, the
+		/// editing file lies beside it and no temporary file is left.
+		/// </summary>
+		[Fact]
+		public void ARenamedProcedureIsSavedToItsFile()
+		{
+			using (var session = new EngineSession(Crate))
+			{
+				var crate = session.Directory.FindProcedure(5001);
+				crate.Ensure(ProcedureIs.Editable);
+				session.Edit(crate, "ProcedureName", "Big crate");
+				session.Save();
+				Assert.Contains("name\tBig crate", File.ReadAllLines(crate.ProcedureFilePath));
+				Assert.Equal(Path.GetDirectoryName(crate.ProcedureFilePath), Path.GetDirectoryName(crate.ProcedureEditingFilePath));
+				Assert.True(File.Exists(crate.ProcedureEditingFilePath));
+				Assert.Empty(Directory.GetFiles(session.Folder, "*.tmp", SearchOption.AllDirectories));
+			}
+		}
+
+		[Fact]
+		public void AnUnknownProcedureIdLeavesTheConnectionWorking()
+		{
+			using (var session = new EngineSession(Crate))
+			{
+				session.Library.SendCommand(new MRemoveProcedure(9999));
+				session.Issue(session.Library, new CreateNewProcedureCommand(ObjectMarshal.MarshalObject(session.Library), "Shapes", "after"));
+				session.PumpUntil(() => session.Directory.Procedures.Count == 2);
+				Assert.True(session.Root.IsConnected);
+			}
+		}
 	}
 }
