@@ -57,13 +57,13 @@ namespace FenroLix.Tests
 
 		/// <summary>
 		/// Stands for the tool that issues a job's commands: Tool.IssueCommand opens, closes and
-		/// executes them and records them in the history that undo and redo use.
+		/// executes them, as the toolbox's tools do with the history it hands them.
 		/// </summary>
 		class Issuer : Augmenter
 		{
-			public Issuer(CommandHistory history)
+			public Issuer()
 			{
-				typeof(Tool).GetMethod("SetHistory", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { history });
+				typeof(Tool).GetMethod("SetHistory", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { new CommandHistory() });
 			}
 
 			public bool Issue(CommandSequence commands)
@@ -85,7 +85,7 @@ namespace FenroLix.Tests
 		/// </summary>
 		public void Edit(object target, string property, object value)
 		{
-			new Issuer(new CommandHistory()).Edit(new PropertyEditingCommand(ObjectMarshal.MarshalObject(target), new[] { property }), value);
+			new Issuer().Edit(new PropertyEditingCommand(ObjectMarshal.MarshalObject(target), new[] { property }), value);
 		}
 
 		ICommandExecution m_Last;
@@ -105,7 +105,7 @@ namespace FenroLix.Tests
 			sequence.Add(new BeginLibraryTransaction(ward));
 			add_commands(sequence);
 			sequence.Add(new EndLibraryTransaction(ward));
-			if (!new Issuer(new CommandHistory()).Issue(sequence))
+			if (!new Issuer().Issue(sequence))
 				throw new InvalidOperationException("not issued");
 			m_Last = sequence;
 			Settle();
@@ -168,6 +168,7 @@ namespace FenroLix.Tests
 		{
 			Root.Stop();
 			Engine.Stop();
+			System.IO.Directory.Delete(Folder, true);
 		}
 	}
 }
