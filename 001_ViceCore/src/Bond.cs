@@ -487,12 +487,19 @@ namespace Vice.Core
 					reordered.Add(child);
 				}
 			}
+			// Children the message did not name keep their relative order after the named ones,
+			// so a short list reorders without dropping any child.
+			foreach (Bond child in m_Children)
+			{
+				if (!reordered.Contains(child))
+				{
+					reordered.Add(child);
+				}
+			}
 			// Determine if the order has changed
 			bool changed = false;
 			for (int i = 0; i < m_Children.Count; i++)
 			{
-				// Throws if the message named fewer known children than currently exist, since
-				// reordered is then shorter.
 				if (!ReferenceEquals(m_Children[i], reordered[i]))
 				{
 					changed = true;
