@@ -201,19 +201,16 @@ namespace Vice.Core
         private PropertyBonding m_BondedProperties;
         /// <summary>
         /// Forwards the bonded property collection's changes and sends a Reset so listeners reload.
-        /// The handler is never detached from the old collection, so events from it keep being
-        /// forwarded after a stop.
+        /// The handler is detached from the previous collection before attaching to the new one.
         /// </summary>
         private void StartBondedPropertyMonitoring()
         {
-            m_BondedProperties = Bond.BondedProperties;
-            m_BondedProperties.CollectionChanged += (sender, e) =>
+            if (m_BondedProperties != null)
             {
-                if (m_BondedPropertyCollectionChanged != null)
-                {
-                    m_BondedPropertyCollectionChanged(sender, e);
-                }
-            };
+                m_BondedProperties.CollectionChanged -= OnBondedPropertiesCollectionChanged;
+            }
+            m_BondedProperties = Bond.BondedProperties;
+            m_BondedProperties.CollectionChanged += OnBondedPropertiesCollectionChanged;
             if (m_BondedPropertyCollectionChanged != null)
             {
                 m_BondedPropertyCollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
@@ -225,10 +222,22 @@ namespace Vice.Core
         /// </summary>
         private void StopBondedPropertyMonitoring()
         {
+            if (m_BondedProperties != null)
+            {
+                m_BondedProperties.CollectionChanged -= OnBondedPropertiesCollectionChanged;
+            }
             m_BondedProperties = null;
             if (m_BondedPropertyCollectionChanged != null)
             {
                 m_BondedPropertyCollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+            }
+        }
+
+        private void OnBondedPropertiesCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (m_BondedPropertyCollectionChanged != null)
+            {
+                m_BondedPropertyCollectionChanged(sender, e);
             }
         }
 
