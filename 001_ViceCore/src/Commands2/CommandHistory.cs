@@ -52,7 +52,7 @@ namespace Commands2
             Tool.Global.ClearKeyboardFocus();
             // Selections are cleared unless every command in the step opts out through
             // IDontRequireSelectionCaution.
-            if( commands.All(c => !(c is IDontRequireSelectionCaution)) )
+            if( !commands.All(c => c is IDontRequireSelectionCaution) )
                 Tool.Global.ClearAllSelections();
         }
 
