@@ -85,9 +85,8 @@ namespace Vice.Core {
 			}
 			set {
 				if (m_IsFlag) {
-					// Assumes the owner's value is a non-null boxed int; otherwise the cast
-					// throws.
-					int old_val = (int)m_Owner.Value;
+					// A null owner value is treated as no bits set, matching the getter.
+					int old_val = m_Owner.Value != null ? (int)m_Owner.Value : 0;
 					int new_val = old_val;
 
 					if (m_Value == 0) {
@@ -253,9 +252,8 @@ namespace Vice.Core {
 					string find_name = "";
 					foreach (EnumerationViewModel vm in enum_list) {
 						if (vm.IsMultibitValue == false) {
-							// A zero-valued flag matches any value here and is counted along with
-							// real bits.
-							if ((val & vm.Value) == vm.Value) {
+							// A zero-valued flag is left to the 'none' search below.
+							if (vm.Value != 0 && (val & vm.Value) == vm.Value) {
 								if (ret.Length > 0) {
 									ret += "|";
 								}
@@ -283,9 +281,9 @@ namespace Vice.Core {
 					return ret;
 				} else {
 					int enum_index = prop.EnumIndex;
-					// A negative index, such as -1 for an unmatched value, passes this check and
-					// then fails on indexing.
-					if (enum_index < enum_list.Count) {
+					// A negative index, such as -1 for an unmatched value, falls through to the
+					// raw value text.
+					if (enum_index >= 0 && enum_index < enum_list.Count) {
 						return enum_list[enum_index].Name;
 					}
 				}
