@@ -206,7 +206,15 @@ namespace Vice.Core
             }
             else
             {
-                var adr = Dns.GetHostEntry(machine).AddressList;
+                IPAddress[] adr;
+                try
+                {
+                    adr = Dns.GetHostEntry(machine).AddressList;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
                 if (adr.Length > 0)
                 {
                     var af = adr.Where(a => a.AddressFamily == AddressFamily.InterNetwork).FirstOrDefault();
@@ -266,6 +274,10 @@ namespace Vice.Core
                     if (m_TCP.GetStream() != null && m_TCP.GetStream().CanRead)
                     {
                         int read = m_TCP.GetStream().EndRead(result);
+                        if (read == 0)
+                        {
+                            return;
+                        }
                         var buffer = new byte[read];
                         Array.Copy(m_Buffer, buffer, read);
 
@@ -374,7 +386,7 @@ namespace Vice.Core
             int told = buffer.Length;
             var read_offset = 0;
 
-            while (told > 0)
+            while (told > 0 || m_IsBodylessMessage)
             {
                 int just_processed = 0;
                 // Bodyless messages enter this branch with zero bytes to take, so they complete
