@@ -36,10 +36,10 @@ namespace Vice.Core {
 		#region Properties
 
 		public Vector3 Translation {
-			// Decomposition is deferred to the first read, so a setter used before any getter
-			// compares against unset fields.
+			// Decomposition is deferred to the first read or write of any component.
 			get { Init(); return m_Translation; }
 			set {
+				Init();
 				if (value != m_Translation) {
 					m_Translation = value;
 					Apply();
@@ -50,6 +50,7 @@ namespace Vice.Core {
 		public Vector3 Rotation {
 			get { Init(); return m_Rotation; }
 			set {
+				Init();
 				if (value != m_Rotation) {
 					m_Rotation = value;
 					Apply();
@@ -60,6 +61,7 @@ namespace Vice.Core {
 		public Vector3 Scale {
 			get { Init(); return m_Scale; }
 			set {
+				Init();
 				if (value != m_Scale) {
 					m_Scale = value;
 					Apply();
