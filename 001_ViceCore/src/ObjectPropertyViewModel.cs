@@ -63,6 +63,11 @@ namespace Vice.Core {
 
 			CheckConcreteType();
 
+			// An open container is rebuilt so it shows the new target's collection or object.
+			if (IsContainer && IsOpen) {
+				SetupCollection();
+			}
+
 			if (PropertyChanged != null) {
 				NPC("Value");
 				NPC("Model");
@@ -249,8 +254,10 @@ namespace Vice.Core {
 		public int EnumIndex {
 			get {
 				Array enum_values = m_Property.PropertyType.GetEnumValues();
-				// Reads m_Target without a null check and returns -1 when the value is not a
-				// defined member.
+				// Returns -1 when there is no target or the value is not a defined member.
+				if (m_Target == null) {
+					return -1;
+				}
 				object current = m_Property.GetValue(m_Target, null);
 				for (int i = 0; i < enum_values.Length; ++i) {
 					if (object.Equals(enum_values.GetValue(i), current)) {
