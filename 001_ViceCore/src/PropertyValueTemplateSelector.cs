@@ -83,7 +83,7 @@ namespace Vice.Core
                     }
                 }
 
-                if (typeof(IEnumerable).IsAssignableFrom(eh.DataType))
+                if (typeof(IEnumerable).IsAssignableFrom(eh.DataType) && eh.DataType != typeof(string))
                 {
                     retval = element.TryFindResource("PropertyTemplate_Enumerable") as DataTemplate;
                     if (retval != null)
