@@ -45,8 +45,8 @@ namespace Vice.Core
 		}
 
 		/// <summary>
-		/// With create_if_absent false this returns null for an unknown type, but still creates the
-		/// object when the type has a table and the id is missing.
+		/// With create_if_absent false this returns null for an unknown type or a missing id, and
+		/// creates nothing.
 		/// </summary>
 		private IStreamable GetObject( int id, Type type, bool create_if_absent )
 		{
@@ -63,7 +63,7 @@ namespace Vice.Core
 			}
 
 			object obj = null;
-			if ( ( id_lookup != null ) && !id_lookup.TryGetValue( id, out obj ) )
+			if ( create_if_absent && ( id_lookup != null ) && !id_lookup.TryGetValue( id, out obj ) )
 			{
 				obj = Activator.CreateInstance( type );
 				id_lookup[ id ] = obj;
