@@ -59,9 +59,9 @@ namespace Vice.Core
 		public static int IndexOfNonEscaped( this string s, char find, int start = 0 )
 		{
 			char last_char = '\0';
-			// Start is clamped into range, so a negative start searches from 0; on an empty string
+			// A negative start searches from 0; on an empty string or a start past the end
 			// the loop never runs and -1 is returned.
-			start = Math.Max( 0, Math.Min( start, s.Length - 1 ) );
+			start = Math.Max( 0, start );
 
 			for ( int i = start; i < s.Length; ++i )
 			{
