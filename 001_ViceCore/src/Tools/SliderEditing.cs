@@ -56,7 +56,8 @@ namespace Vice.Core.Tools
                 if (VisualTemplateRoot != null)
                 {
                     PropertyInfo visualInputProperty = VisualTemplateRoot.GetType().GetProperty("InputProperty", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
-                    DependencyProperty MapTarget = visualInputProperty != null ? visualInputProperty.GetValue(VisualTemplateRoot, null) as DependencyProperty : null;
+                    FieldInfo visualInputField = VisualTemplateRoot.GetType().GetField("InputProperty", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
+                    DependencyProperty MapTarget = visualInputProperty != null ? visualInputProperty.GetValue(VisualTemplateRoot, null) as DependencyProperty : visualInputField != null ? visualInputField.GetValue(null) as DependencyProperty : null;
                     if (MapTarget != null)
                     {
                         Binding InputBinding = BindingOperations.GetBinding(VisualTemplateRoot, MapTarget);
@@ -70,17 +71,28 @@ namespace Vice.Core.Tools
                 }
             }
 
+            if (TargetObject == null)
+            {
+                PropertyPath = new List<string>();
+                return;
+            }
             PropertyType = TargetObject.GetType();
             PropertyInfo PropInfo = null;
             FieldInfo FieldInfo = null;
             object V = TargetObject;
             // Each segment prefers a property over a field. The type is taken from the runtime
             // value when that is non-null, and otherwise from the declared type. If neither
-            // exists, the target is cleared and the walk stops.
+            // exists, or a value on the way is null, the target is cleared and the walk stops.
             foreach (string Part in PropertyPath)
             {
                 PropInfo = PropertyType.GetProperty(Part);
                 FieldInfo = PropertyType.GetField(Part);
+                if (V == null)
+                {
+                    TargetObject = null;
+                    PropertyPath = new List<string>();
+                    break;
+                }
                 if (PropInfo != null)
                 {
                     V = PropInfo.GetValue(V, null);
@@ -93,6 +105,7 @@ namespace Vice.Core.Tools
                 if (PropertyType == null)
                 {
                     TargetObject = null;
+                    PropertyPath = new List<string>();
                     break;
                 }
                 // When the root target is a property view model, a Value declared as object is
