@@ -62,6 +62,7 @@ namespace Vice.Core.Tools
             // A fresh list on every capture, so IsEditable is false whenever the Text binding is
             // missing.
             PropertyPath = new List<string>();
+            TargetObject = null;
 
             Binding binding = BindingOperations.GetBinding(textBox, TextBox.TextProperty);
             if ( binding != null )
@@ -85,10 +86,11 @@ namespace Vice.Core.Tools
                     if ( target != null )
                     {
                         // Element-name bindings are followed one hop: the named element's static
-                        // public "InputProperty" field gives the binding whose path is prefixed to
-                        // this one.
+                        // public "InputProperty" property or field gives the binding whose path is
+                        // prefixed to this one.
                         System.Reflection.PropertyInfo input_property_info = target.GetType().GetProperty("InputProperty", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
-                        DependencyProperty input_property = input_property_info != null ? input_property_info.GetValue(target, null) as DependencyProperty : null;
+                        System.Reflection.FieldInfo input_field_info = target.GetType().GetField("InputProperty", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
+                        DependencyProperty input_property = input_property_info != null ? input_property_info.GetValue(target, null) as DependencyProperty : input_field_info != null ? input_field_info.GetValue(null) as DependencyProperty : null;
                         if ( input_property != null)
                         {
                             Binding target_binding = BindingOperations.GetBinding(target, input_property);
@@ -117,11 +119,11 @@ namespace Vice.Core.Tools
                     {              
                         target_property_info = PropertyType.GetProperty(piece);
                         target_field_info = PropertyType.GetField(piece);
-                        if (target_property_info != null)
+                        if (target != null && target_property_info != null)
                         {
                             target = target_property_info.GetValue(target, null);
                         }
-                        else if (target_field_info != null)
+                        else if (target != null && target_field_info != null)
                         {
                             target = target_field_info.GetValue(target);
                         }
@@ -152,8 +154,8 @@ namespace Vice.Core.Tools
         }
 
         /// <summary>
-        /// Walks the path again on live values; returns null on an unknown member or on a null at
-        /// the end, and a null result means no edit is started.
+        /// Walks the path again on live values; returns null on an unknown member or on a null
+        /// along the way, and a null result means no edit is started.
         /// </summary>
         private object GetTargetValue()
         {
@@ -162,6 +164,10 @@ namespace Vice.Core.Tools
             {
                 foreach (string piece in PropertyPath)
                 {
+                    if (target == null)
+                    {
+                        return null;
+                    }
                     System.Reflection.PropertyInfo property_info = target.GetType().GetProperty(piece);
                     if (property_info != null)
                     {
