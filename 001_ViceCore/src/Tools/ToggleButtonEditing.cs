@@ -32,9 +32,13 @@ namespace Vice.Core.Tools
         /// </summary>
         public override bool Press(System.Windows.Input.Key key, System.Windows.Point pos)
         {
-            if (key == System.Windows.Input.Key.Space)
+            if (key == System.Windows.Input.Key.Space && IsEditable)
             {
-                m_PropertyCommand.ApplyEdit(!IsButtonChecked);
+                object newValue = PropertyType == typeof(int) ? GetEditingValue(!IsButtonChecked) : !IsButtonChecked;
+                if (newValue != null)
+                {
+                    m_PropertyCommand.ApplyEdit(newValue);
+                }
                 return true;
             }
             else
@@ -49,6 +53,7 @@ namespace Vice.Core.Tools
             // then Mode. With no IsChecked binding the path stays empty and the tool is not
             // editable.
             PropertyPath = new List<string>();
+            TargetObject = null;
             Binding binding = BindingOperations.GetBinding(button, ToggleButton.IsCheckedProperty);
             if (binding != null)
             {
@@ -100,17 +105,29 @@ namespace Vice.Core.Tools
                 return;
             }
 
+            if (TargetObject == null)
+            {
+                PropertyPath.Clear();
+                return;
+            }
             PropertyType = TargetObject.GetType();
             PropertyInfo PropInfo = null;
             FieldInfo FieldInfo = null;
             object V = TargetObject;
             // Each segment prefers a property over a field of the same name. The type comes from
             // the runtime value when that is non-null, and otherwise from the declared member
-            // type. If neither exists, the target is cleared and the walk stops.
+            // type. If neither exists, or a value on the way is null, the target is cleared and
+            // the walk stops.
             foreach (string Part in PropertyPath)
             {
                 PropInfo = PropertyType.GetProperty(Part);
                 FieldInfo = PropertyType.GetField(Part);
+                if (V == null)
+                {
+                    TargetObject = null;
+                    PropertyPath = new List<string>();
+                    break;
+                }
                 if (PropInfo != null)
                 {
                     V = PropInfo.GetValue(V, null);
@@ -123,6 +140,7 @@ namespace Vice.Core.Tools
                 if (PropertyType == null)
                 {
                     TargetObject = null;
+                    PropertyPath = new List<string>();
                     break;
                 }
                 // When the root target is a property view model, a Value declared as object is
@@ -167,7 +185,11 @@ namespace Vice.Core.Tools
         
         private object GetEditingValue()
         {
-            bool checkValue = IsButtonChecked;
+            return GetEditingValue(IsButtonChecked);
+        }
+
+        private object GetEditingValue(bool checkValue)
+        {
             try
             {
                 if (PropertyType == typeof(bool))
