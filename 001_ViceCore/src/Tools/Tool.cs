@@ -567,8 +567,11 @@ namespace Vice.Core.Tools
                 }
             }
 
-            // Pending is cleared even when nothing is recorded.
-            m_PendingCommands.Clear();
+            // Pending is cleared once every pending command has closed, even when nothing is recorded.
+            if ( !IsPendingCommands )
+            {
+                m_PendingCommands.Clear();
+            }
 
             return true;
         }
