@@ -409,7 +409,7 @@ namespace Vice.Core
             get
             {
                 ToolStack active_tools = null;
-                if (Tool.Global.Frozen)
+                if (Tool.Global.Frozen && Vice.Core.View.Global.ActiveView != null)
                     active_tools = Vice.Core.View.Global.ActiveView.Tools;
                 if (active_tools == null)
                     active_tools = this.Tools;
