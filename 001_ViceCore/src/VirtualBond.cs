@@ -33,6 +33,7 @@ namespace Vice.Core
 				if ( IsMirroring )
 				{
 					Follower.Add( new_child_target );
+					m_ExpandedTargets.Add( new_child_target );
 				}
 				else
 				{
@@ -44,6 +45,7 @@ namespace Vice.Core
 				if ( IsMirroring )
 				{
 					Follower.Remove( old_child_target );
+					m_ExpandedTargets.Remove( old_child_target );
 				}
 				else
 				{
