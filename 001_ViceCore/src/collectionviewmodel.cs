@@ -37,6 +37,7 @@ namespace Vice.Core
 
 		private Dictionary<IPropertyViewModel, IDisposable> m_OwnedViewModels = new Dictionary<IPropertyViewModel, IDisposable>();
 		private List<object> m_PendingAdditions = new List<object>();
+		private Dictionary<IPropertyViewModel, object> m_WrappedItems = new Dictionary<IPropertyViewModel, object>();
 
 		public CollectionViewModel()
 		{
@@ -165,7 +166,7 @@ namespace Vice.Core
 				}
 
 				// get the pvm for this object
-				var pvm = this.Where(v => v.Model == o).FirstOrDefault();
+				var pvm = this.Where(v => v.Model == o || (m_WrappedItems.ContainsKey(v) && m_WrappedItems[v] == actual_o)).FirstOrDefault();
 
 				// remove
 				InternalRemove(pvm);
@@ -193,6 +194,7 @@ namespace Vice.Core
 					m_OwnedViewModels[vm].Dispose();
 				}
 				m_OwnedViewModels.Remove(vm);
+				m_WrappedItems.Remove(vm);
 			}
 		}
 
@@ -293,6 +295,7 @@ namespace Vice.Core
 			var cpvm = new CollectionPropertyViewModel(pvm, Count.ToString());
 			// Records the inner properties so removal disposes them if they are disposable.
 			m_OwnedViewModels[cpvm] = pvm as IDisposable;
+			m_WrappedItems[cpvm] = o;
 			return cpvm;
 		}
 
