@@ -50,6 +50,10 @@ namespace Vice.Core
 				}
 				i++;
 			}
+			while(Count > i)
+			{
+				RemoveAt(Count - 1);
+			}
 		}
 
 		/// <summary>
