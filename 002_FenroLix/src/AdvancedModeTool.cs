@@ -486,8 +486,8 @@ namespace FenroLix
 			m_ShowObsolete = Configuration.GetValue("ShowObsoleteOperators", false);
 			m_ShowHidden = Configuration.GetValue("ShowHiddenOperators", false);
 			m_ShowExperimental = Configuration.GetValue("ShowExperimentalOperators", false);
-			// Assigning the field bypasses PrepareFilter, so a stored "keyword:names" filter is
-			// not turned into an explicit filter until NameFilter is set again.
+			// Assigning the field bypasses PrepareFilter; SetSource prepares a stored
+			// "keyword:names" filter once the library exists.
 			m_NameFilter = Configuration.GetValue(ConfigPrefix + "NameFilter", "");
 			SavedNameFilter = Configuration.GetValue(ConfigPrefix + "SavedNameFilter", "");
 		}
@@ -534,6 +534,7 @@ namespace FenroLix
 			{
 				m_OperatorSource.Procedures.CollectionChanged += Procedures_CollectionChanged;
 				m_OperatorSource.Operators.CollectionChanged += Operators_CollectionChanged;
+				PrepareFilter();
 			}
 
 			RebuildDirectory();
