@@ -858,7 +858,7 @@ namespace FenroLix.Tools
 				// Disconnect an output
 				SinkViewModel sink;
 				if (c.IsToProcedure)
-					sink = Procedure.Outputs.Cast<ProcedureOutputProbe>().Where(o => o.OperatorID == op.Source.OperatorID && o.OperatorOutput == c.PinID).FirstOrDefault().Sink;
+					sink = Procedure.Outputs.Cast<ProcedureOutputProbe>().Where(o => o.OperatorID == op.Source.OperatorID && o.OperatorOutput == c.PinID && o.ConnectionID == c.TargetPinID).FirstOrDefault().Sink;
 				else
 					sink =	Procedure.Operators.Cast<ProcedureOperatorProbe>().Where(o => o.OperatorID == c.TargetID).FirstOrDefault().Inputs.Where(i => i.ConnectionID == c.TargetPinID).FirstOrDefault();
 				conn_action = new EditConnectionCommand(sink, add_const.NewConstantID, EditConnectionCommand.ConnectFrom.Constant);
