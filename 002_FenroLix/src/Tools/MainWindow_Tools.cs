@@ -358,19 +358,25 @@ namespace FenroLix.Tools
                         // fresh constant holding its old value, so it is never left unfed.
                         EditConnectionCommand edit_connection1 = new EditConnectionCommand(m_CurrentSinkTarget, Connection.Source);
 			            transaction.Add(edit_connection1);
-                        AddConstantCommand add_constant = new AddConstantCommand(Procedure, Connection.Sink.OldConstantValue);
-			            transaction.Add(add_constant);
-                        EditConnectionCommand edit_connection2 = new EditConnectionCommand(Connection.Sink, add_constant.NewConstantID, EditConnectionCommand.ConnectFrom.Constant);
-			            transaction.Add(edit_connection2);
+                        if (Connection.Sink != null)
+                        {
+                            AddConstantCommand add_constant = new AddConstantCommand(Procedure, Connection.Sink.OldConstantValue);
+                            transaction.Add(add_constant);
+                            EditConnectionCommand edit_connection2 = new EditConnectionCommand(Connection.Sink, add_constant.NewConstantID, EditConnectionCommand.ConnectFrom.Constant);
+                            transaction.Add(edit_connection2);
+                        }
 		            }
 	            }
 	            else
 	            {
 		            // Sink/source just hanging out in space ether	
-                    AddConstantCommand add_constant2 = new AddConstantCommand(Procedure, Connection.Sink.OldConstantValue);
-		            transaction.Add(add_constant2);
-                    EditConnectionCommand edit_constant = new EditConnectionCommand(Connection.Sink, add_constant2.NewConstantID, EditConnectionCommand.ConnectFrom.Constant);
-		            transaction.Add(edit_constant);
+                    if (Connection.Sink != null)
+                    {
+                        AddConstantCommand add_constant2 = new AddConstantCommand(Procedure, Connection.Sink.OldConstantValue);
+                        transaction.Add(add_constant2);
+                        EditConnectionCommand edit_constant = new EditConnectionCommand(Connection.Sink, add_constant2.NewConstantID, EditConnectionCommand.ConnectFrom.Constant);
+                        transaction.Add(edit_constant);
+                    }
 	            }
 
                 transaction.Add(new EndLibraryTransaction(Procedure));
