@@ -105,9 +105,12 @@ namespace FenroLix.Tools
                 }
 
                 // Runs even when nothing changed so the main window always shows this procedure's
-                // selection set; probe is not checked for null here.
-                MainWindow main_window = (MainWindow)(Global.ViewRoot);
-                main_window.SwitchSelectionSet(probe, probe.Selection);
+                // selection set whenever there is a procedure.
+                if (probe != null)
+                {
+                    MainWindow main_window = (MainWindow)(Global.ViewRoot);
+                    main_window.SwitchSelectionSet(probe, probe.Selection);
+                }
             }
         }
     }
