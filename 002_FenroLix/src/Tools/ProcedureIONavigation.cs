@@ -50,7 +50,9 @@ namespace FenroLix.Tools
         {
             if (button == System.Windows.Input.MouseButton.Left)
             {
-                int typeID = GetTargets<ProcedureOperatorProbe>().First().OperatorTypeID;
+                ProcedureOperatorProbe op = GetTargets<ProcedureOperatorProbe>().FirstOrDefault();
+                if (op == null) return true;
+                int typeID = op.OperatorTypeID;
                 MainWindow ed = (MainWindow)Global.ViewRoot;
                 ProcedureProbe proc = ed.Library.Directory.FindProcedure(typeID);
                 if (proc != null) ed.SelectedProcedureObject = proc; // Otherwise nothing to edit.
