@@ -342,10 +342,14 @@ namespace Belsarix.Plugin
             Vector3F look = Look;   //(along is projected to XY)
 
             //ensure moving along a plane
-            if (look.GetLength() < 0.001f) //camera is probably looking straight down
-                look = GetUp();       //move in the camera's up axis instead
             look.Z = 0;                 //project onto the plane
-            look.Normalize();
+            if (look.GetLength() < 0.001f) //camera is probably looking straight down
+            {
+                look = up;            //move in the camera's up axis instead
+                look.Z = 0;             //project onto the plane
+            }
+            if (look.GetLength() > 0)   //up is zero too when Look is exactly vertical
+                look.Normalize();
 
             //because we're up-vector based instead of roll-less, up may be flipped if camera goes upside down
             if (up.Z < 0) look = Vector3F.Negate(look);
