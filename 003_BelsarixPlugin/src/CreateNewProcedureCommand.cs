@@ -10,6 +10,7 @@ namespace Belsarix.Plugin
 	public class CreateNewProcedureCommand : TargettedCompositeRemoteCommand
 	{
 		private MCreateNewProcedure m_RemoteCommand;
+		private int m_NewProcedureID;
 
 		/// <summary>
 		/// Once a procedure is created, you may wish to activate it
@@ -20,7 +21,7 @@ namespace Belsarix.Plugin
 			{
 				// The id is created when the command is constructed, so it can be read before the
 				// procedure exists remotely.
-				return m_RemoteCommand.TypeID;
+				return m_RemoteCommand != null ? m_RemoteCommand.TypeID : m_NewProcedureID;
 			}
 		}
 
@@ -50,7 +51,9 @@ namespace Belsarix.Plugin
 
 		protected override bool Close()
 		{
-			// After Close, NewProcedureID throws because the message has been dropped.
+			// After Close the message is dropped; NewProcedureID keeps the id.
+			if (m_RemoteCommand != null)
+				m_NewProcedureID = m_RemoteCommand.TypeID;
 			m_RemoteCommand = null;
 			return base.Close();
 		}
