@@ -259,7 +259,10 @@ namespace Belsarix.Plugin
 							// still raised so the bound selector reverts to it.
 							var e = KnownEnumerations.Descriptions.Where(d => value == d.Composite).FirstOrDefault();
 							if (e != null)
+							{
 								m_Enum = e;
+								ApplyEnum();
+							}
 							NPC("EnumType");
 						}
 					}
@@ -275,6 +278,7 @@ namespace Belsarix.Plugin
 				if (m_IsEnum && value != m_Enum && value != null)
 				{
 					m_Enum = value;
+					ApplyEnum();
 					NPC("EnumType");
 				}
 			}
