@@ -117,7 +117,7 @@ namespace Belsarix.Plugin
 
 			if(success)
 			{
-				if(Opposite == null)
+				if(Opposite == null && m_Files.Count >= 2)
 				{
 					Opposite = new RestoreProcedureCommand(GetMarshalledTargets(), m_Files[0], m_Files[1]);
 				}
