@@ -110,7 +110,6 @@ namespace Belsarix.Plugin
                 {
                     // Aborting is checked only while waiting for the graph file; once dot starts,
                     // Stop waits for it to exit.
-                    m_GenerationTask.Dispose();
                     m_GenerationTask = null;
                     return;
                 }
@@ -150,12 +149,20 @@ namespace Belsarix.Plugin
                m_GenerationSuccess = (m_GenerationProcess.ExitCode == 0);
                m_GenerationProcess.Dispose();
                m_GenerationProcess = null;
-               m_GenerationTask.Dispose();
                m_GenerationTask = null;
                if (Finished != null) Finished();
             };
             // Start process
-            m_GenerationProcess.Start();
+            try
+            {
+                m_GenerationProcess.Start();
+            }
+            catch (Exception)
+            {
+                m_GenerationProcess.Dispose();
+                m_GenerationProcess = null;
+                m_GenerationTask = null;
+            }
         }
 
         /// <summary>
