@@ -155,6 +155,8 @@ namespace Belsarix.Plugin
       // --- Initialize view-models ---
       // Compute total size of DataGeneral's elements, needed for other element types
       int general_capacity_bytes = DataCapacity.General * DataCapacity.SizeOfGeneral;
+      DataGeneral = new StatViewModel("General", DataCapacity, DataCount);
+      DataMessage = new StatViewModel("Message", DataCapacity, DataCount);
       // Initialize main data types ...
       DataInt = new StatViewModel("Int", AllocatedDataCounts, general_capacity_bytes);
       DataFloat = new StatViewModel("Float", AllocatedDataCounts, general_capacity_bytes);
@@ -204,9 +206,11 @@ namespace Belsarix.Plugin
 
       // Max bytes ...
       DataBytes = new StatViewModel(DataCapacity.Bytes, DataCount.Bytes, 1);
-      int sc = DataCapacity.Bytes;
-      int sn = DataCount.Bytes;
-      // Control bytes take the same totals as DataBytes.
+      SynthesisBytes = new StatViewModel(SynthesisExactStorage, SynthesisExactStorage, 1);
+      ModellingBytes = new StatViewModel(ModellingExactStorage, ModellingExactStorage, 1);
+      int sc = DataCapacity.Bytes + SynthesisExactStorage + ModellingExactStorage;
+      int sn = DataCount.Bytes + SynthesisExactStorage + ModellingExactStorage;
+      // Control bytes are the DataBytes totals plus synthesis and modelling exact storage.
       ControlBytes = new StatViewModel(sc, sn, 1);
       GeometryBytes = new StatViewModel(GeometryCapacityBytes, GeometryCountBytes, 1);
       // Total is control data plus geometry, for both capacity and current count.
