@@ -854,7 +854,7 @@ namespace Belsarix.Plugin
 		{
 			// input_id must be a known connection id, otherwise GetInputDescriptor returns null
 			// and this throws.
-			return new DataValue(GetInputDescriptor(input_id).DataType);
+			return GetInputDescriptor(input_id).CreateDefaultValue();
 		}
 
         /// <summary>
