@@ -635,6 +635,17 @@ namespace Belsarix.Plugin
 			return true;
 		}
 
+		public bool Stream(BinaryWriter writer)
+		{
+			writer.Write(Count);
+			foreach (string name in Keys)
+			{
+				writer.Write(name);
+				this[name].Serialise(writer);
+			}
+			return true;
+		}
+
 		public bool Stream(string block_name, IStream stream)
 		{
 			stream.StartBlock(block_name);

@@ -204,8 +204,8 @@ namespace Belsarix.Plugin
 
 		public override bool Stream(BinaryReader reader)
 		{
-			// Field order must match Stream(BinaryWriter); a metadata flag and block may follow,
-			// which the writer never emits.
+			// Field order must match Stream(BinaryWriter); a metadata flag follows, then the
+			// metadata block when the flag is set.
 			m_OperatorTypeID = reader.ReadInt32();
 			m_Category = reader.ReadString();
 			m_FunctionalName = reader.ReadString();
@@ -252,6 +252,11 @@ namespace Belsarix.Plugin
 			writer.Write(m_FunctionalName);
 			writer.Write(m_DisplayName);
 			writer.Write(m_Description);
+			writer.Write(m_Metadata != null);
+			if (m_Metadata != null)
+			{
+				m_Metadata.Stream(writer);
+			}
 			return true;
 		}
 
@@ -275,8 +280,8 @@ namespace Belsarix.Plugin
 		protected override void OnAdded()
 		{
 			base.OnAdded();
-			// Walks up to the nearest OperatorInspection; if there is none, the cast is applied to
-			// the topmost Bond.
+			// Walks up to the nearest OperatorInspection; if there is none, the directory is left
+			// null.
 			Bond bond = this;
 			while(bond.Parent != null)
 			{
@@ -286,7 +291,7 @@ namespace Belsarix.Plugin
 					break;
 				}
 			}
-			m_Directory = (OperatorInspection)bond;
+			m_Directory = bond as OperatorInspection;
 		}
 		#endregion
 
