@@ -90,15 +90,15 @@ namespace Belsarix.Plugin
             // set defaults for the range and limits in case none are specified in the metadata
             switch (DataType)
             {
-                // The literals 0 and 10 make LookupMetadata's type int, so an unsigned "Min" or
-                // "Max" stored in metadata fails the type check and falls back to 0 and 10. The
-                // limits are likewise int-typed and default to the full Int32 range.
+                // The literals 0u and 10u make LookupMetadata's type uint, so a "Min" or "Max"
+                // stored in metadata as another type fails the type check and falls back to 0 and
+                // 10. The limits are likewise uint-typed and default to the full UInt32 range.
                 case DataType.UInt32:
                     // if there was no max and minimum specified in the metadata, then create a ranged input to avoid control weirdness
                     if (m_IsRanged)
                     {
-                        default_min = LookupMetadata("Min", 0);
-                        default_max = LookupMetadata("Max", 10);
+                        default_min = LookupMetadata("Min", 0u);
+                        default_max = LookupMetadata("Max", 10u);
                     }
                     else
                     {
@@ -106,11 +106,11 @@ namespace Belsarix.Plugin
                         // IsRanged is true for all of them whether or not the metadata gives a
                         // range.
                         m_IsRanged = true;
-                        default_min = 0;                    // force ranged input to display as one range/slider
-                        default_max = 10;
+                        default_min = 0u;                    // force ranged input to display as one range/slider
+                        default_max = 10u;
                     }
-                    default_minlimit = LookupMetadata("MinLimit", Int32.MinValue);
-                    default_maxlimit = LookupMetadata("MaxLimit", Int32.MaxValue);
+                    default_minlimit = LookupMetadata("MinLimit", UInt32.MinValue);
+                    default_maxlimit = LookupMetadata("MaxLimit", UInt32.MaxValue);
                     break;
 
                 case DataType.Float:
