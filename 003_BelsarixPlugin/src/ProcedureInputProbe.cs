@@ -287,9 +287,18 @@ namespace Belsarix.Plugin
       get
       {
         if (IsEnumeration)
+        {
+          EnsureEnumerations();
           return this.m_EnumerationViewModels.Keys.ToArray();
+        }
         throw new NotSupportedException();
       }
+    }
+
+    private void EnsureEnumerations()
+    {
+      if (m_EnumerationViewModels == null)
+        m_EnumerationViewModels = this.DefaultValueViewModel.EnumType.ToViewModels(this, this.DefaultValueViewModel.IsFlagsEnum);
     }
 
     public int EnumIndex
@@ -303,6 +312,7 @@ namespace Belsarix.Plugin
         {
           // A non-null value is assumed to be a boxed int; any other type throws here.
           int actual = (int)Value;
+          EnsureEnumerations();
           foreach (string key in this.m_EnumerationViewModels.Keys)
           {
             if (actual == m_EnumerationViewModels[key].Value)
@@ -316,6 +326,7 @@ namespace Belsarix.Plugin
       {
         int index = 0;
         // An index outside the entry range matches nothing, and the value is left unchanged.
+        EnsureEnumerations();
         foreach (string key in this.m_EnumerationViewModels.Keys)
         {
           if (index == value)
