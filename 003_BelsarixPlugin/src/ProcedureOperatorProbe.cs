@@ -94,7 +94,7 @@ namespace Belsarix.Plugin
         {
             get
             {
-                if( Operator.Metadata.ContainsKey( "Symbol" ) )
+                if( Operator != null && Operator.Metadata.ContainsKey( "Symbol" ) )
                 {
                     return Operator.Metadata[ "Symbol" ].Value.ToString();
                 }
@@ -109,7 +109,7 @@ namespace Belsarix.Plugin
         {
             get
             {
-                if( Operator.Metadata.ContainsKey( "Label" ) )
+                if( Operator != null && Operator.Metadata.ContainsKey( "Label" ) )
                 {
                     return Operator.Metadata[ "Label" ].Value.ToString();
                 }
@@ -275,7 +275,7 @@ namespace Belsarix.Plugin
         {
             get
             {
-                return ( Operator.IsActuallyProcedure ) ? ( "ProcedureOperatorAppearance_Procedure" ) : ( "ProcedureOperatorAppearance_Operator" );
+                return ( Operator != null && Operator.IsActuallyProcedure ) ? ( "ProcedureOperatorAppearance_Procedure" ) : ( "ProcedureOperatorAppearance_Operator" );
             }
         }
 
