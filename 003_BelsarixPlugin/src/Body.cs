@@ -341,10 +341,12 @@ namespace Belsarix.Plugin
         public bool HandleRestoreStatus(MRestoreStatus restore_state)
         {
             // Records the latest result only; a success after a failure clears the flag.
+            bool had_failure = RestoreFailure;
             RestoreFailure = !restore_state.RestoreSuccess;
             // Uses the stored id rather than ProcedureID, so the procedure of the first closure is
-            // not notified; an id of 0 notifies nobody.
-            if(m_ProcedureID != 0)
+            // not notified; an id of 0 notifies nobody. The procedure is told only when the flag
+            // changes, so it counts bodies rather than results.
+            if(m_ProcedureID != 0 && had_failure != RestoreFailure)
             {
 				Library library = FindAncestor<Library>();
 				if(library != null)

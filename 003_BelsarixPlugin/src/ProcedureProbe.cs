@@ -2492,7 +2492,7 @@ namespace Belsarix.Plugin
         #region Validation
         public void NotifyBodyRestoreState(bool restore_success)
         {
-            BodiesWithRestoreIssuesCount += restore_success ? 1 : -1;
+            BodiesWithRestoreIssuesCount += restore_success ? -1 : 1;
             NPC("BodiesWithRestoreIssuesCount");
         }
         #endregion
