@@ -31,9 +31,7 @@ namespace FenroLix.Tools
         {
             if (button == MouseButton.Left)
             {
-                // First() throws when there are no targets, so the null check below only covers a
-                // null element in the list.
-                IProcedureElement element = GetTargets<IProcedureElement>().First();
+                IProcedureElement element = GetTargets<IProcedureElement>().FirstOrDefault();
                 ISelectionBlocking select_block = element as ISelectionBlocking;
                 if (element != null && (select_block == null || select_block.AllowSection))
                 {
@@ -83,7 +81,7 @@ namespace FenroLix.Tools
         /// </summary>
         void EnsureSelected()
         {
-            IProcedureElement element = GetTargets<IProcedureElement>().First();
+            IProcedureElement element = GetTargets<IProcedureElement>().FirstOrDefault();
             ISelectionBlocking select_block = element as ISelectionBlocking;
             if (element != null && (select_block == null || select_block.AllowSection))
             {
