@@ -191,7 +191,7 @@ namespace Belsarix.Plugin
 								else
 								{
 									// Or make a default one
-									constant_value = new DataValue(OperatorInstance.Operator.GetInputDescriptor(sink_input).DataType);
+									constant_value = OperatorInstance.Operator.GetInputDescriptor(sink_input).CreateDefaultValue();
 								}
 
 								// Re-add constant
