@@ -13,6 +13,13 @@ namespace FenroLix.Tests
 	public class TestBond : Bond
 	{
 		public int Payload;
+		public int Signals;
+
+		public bool HandleSignal(TestSignal message)
+		{
+			Signals++;
+			return false;
+		}
 
 		public override bool Stream(BinaryReader reader)
 		{
@@ -25,6 +32,13 @@ namespace FenroLix.Tests
 			writer.Write(Payload);
 			return true;
 		}
+	}
+
+	/// <summary>
+	/// A message with no body.
+	/// </summary>
+	public class TestSignal : BondMessage
+	{
 	}
 
 	public class BondConnectionTests
@@ -70,6 +84,45 @@ namespace FenroLix.Tests
 				Assert.Equal(1, recipient);
 				heartbeat.ReadInt32();
 				Assert.Equal((byte)'T', heartbeat.ReadByte());
+			}
+			finally
+			{
+				root.Stop();
+				listener.Stop();
+			}
+		}
+
+		/// <summary>
+		/// A reorder that names fewer children than there are puts the others after the named
+		/// ones, and a bodyless message that ends what arrived is handled without more data.
+		/// </summary>
+		[Fact]
+		public void AShortReorderKeepsTheOtherChildrenAndABodylessMessageIsHandledAtOnce()
+		{
+			MachineBond.RegisterAssembly(typeof(TestBond));
+			int port = Wire.FreePort();
+			var listener = new TcpListener(IPAddress.Loopback, port);
+			listener.Start();
+			var root = new MachineBond();
+			try
+			{
+				Assert.True(root.Start(BondRole.Server, "127.0.0.1", port));
+				var peer = listener.AcceptTcpClient().GetStream();
+				foreach (int id in new[] { 3, 5 })
+				{
+					byte[] add = Wire.Frame(1, 1, "MAddChildBond", w => { w.Write(0); w.Write(id); Wire.WriteString(w, "TestBond"); w.Write(0); });
+					peer.Write(add, 0, add.Length);
+				}
+				byte[] reorder = Wire.Frame(1, 1, "MReorderChildBonds", w => { w.Write(1); w.Write(5); });
+				peer.Write(reorder, 0, reorder.Length);
+				byte[] add_last = Wire.Frame(1, 1, "MAddChildBond", w => { w.Write(0); w.Write(7); Wire.WriteString(w, "TestBond"); w.Write(0); });
+				peer.Write(add_last, 0, add_last.Length);
+				Wire.PumpUntil(() => root.Children.Count == 3, root.Process);
+				Assert.Equal(new[] { 5, 3, 7 }, root.Children.Select(child => child.ID));
+
+				byte[] signal = Wire.Frame(7, 1, "TestSignal", null);
+				peer.Write(signal, 0, signal.Length);
+				Wire.PumpUntil(() => ((TestBond)root.Children[2]).Signals == 1, root.Process);
 			}
 			finally
 			{
