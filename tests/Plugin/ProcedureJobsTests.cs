@@ -13,6 +13,8 @@ namespace FenroLix.Tests
 			"operator 1 1002", "constant 2 FColour 1 0 0 1", "link 1 1 0 1", "link 1 2 2 0" };
 		static readonly string[] Twice = { "twice.proc", "type 5002", "category Maths", "name Twice", "resource F",
 			"input 1 Float X A_number 0", "output 1 Float Result X_plus_X 1 1", "operator 1 1001", "link 1 1 0 1", "link 1 2 0 1" };
+		static readonly string[] Fork = { "fork.proc", "type 5003", "category Maths", "name Fork", "resource F",
+			"input 1 Float X A_number 0", "output 1 Float Result X_plus_X 1 1", "output 2 Float Again X_plus_X 1 1", "operator 1 1001", "link 1 1 0 1", "link 1 2 0 1" };
 
 		[Fact]
 		public void TheLibraryAndItsProceduresArriveFromTheFiles()
@@ -127,6 +129,36 @@ namespace FenroLix.Tests
 				string[] lines = File.ReadAllLines(crate.ProcedureFilePath);
 				Assert.Contains("operator\t" + add.OperatorID + "\t1003", lines);
 				Assert.DoesNotContain(lines, line => line.StartsWith("operator\t1\t"));
+			}
+		}
+
+		[Fact]
+		public void DeletingAnOperatorThatFeedsTwoOutputsGroundsBoth()
+		{
+			using (var session = new EngineSession(Fork))
+			{
+				var fork = session.Directory.FindProcedure(5003);
+				fork.Ensure(ProcedureIs.Editable);
+				var add = fork.Operators.Cast<ProcedureOperatorProbe>().Single();
+				session.Issue(fork, sequence => new FenroLix.Tools.BulkInventory(fork, new[] { add }).AddDeleteAction(sequence));
+				Assert.All(fork.Outputs.Cast<ProcedureOutputProbe>(), output => Assert.True(output.IsConnectedToConstant));
+			}
+		}
+
+		/// <summary>
+		/// A removed input's sinks are given constants holding their operator inputs' defaults.
+		/// </summary>
+		[Fact]
+		public void ARemovedInputLeavesItsSinksOnTheirDefaults()
+		{
+			using (var session = new EngineSession(Twice))
+			{
+				var twice = session.Directory.FindProcedure(5002);
+				twice.Ensure(ProcedureIs.Editable);
+				var add = twice.Operators.Cast<ProcedureOperatorProbe>().Single();
+				session.Issue(twice, new RemoveProcedureInputCommand(twice, twice.Inputs.Cast<ProcedureInputProbe>().Single()));
+				Assert.Empty(twice.Inputs);
+				Assert.Equal(new object[] { 0f, 1f }, add.Inputs.Select(input => input.ConstantInstance.Constant.Value));
 			}
 		}
 
