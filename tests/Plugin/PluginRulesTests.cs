@@ -93,6 +93,35 @@ namespace FenroLix.Tests
 			Assert.True(connection.IsConstantConnection);
 		}
 
+		/// <summary>
+		/// Stopping while the graph file is awaited, and disposing after the drawing program
+		/// failed to start, both return.
+		/// </summary>
+		[Fact]
+		public void AGraphThatCannotBeDrawnStopsWithoutHanging()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			Directory.CreateDirectory(folder);
+			try
+			{
+				var waiting = new GraphVis(Path.Combine(folder, "missing.dot"));
+				waiting.Start();
+				System.Threading.Thread.Sleep(300);
+				Assert.True(System.Threading.Tasks.Task.Run(() => waiting.Stop()).Wait(5000));
+
+				string graph = Path.Combine(folder, "graph.dot");
+				File.WriteAllText(graph, "digraph { a -> b }");
+				var failed = new GraphVis(graph);
+				failed.Start();
+				System.Threading.Thread.Sleep(300);
+				Assert.True(System.Threading.Tasks.Task.Run(() => failed.Dispose()).Wait(5000));
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
+
 		[Theory]
 		[InlineData("Environment", true)]
 		[InlineData("Grid 2", true)]
