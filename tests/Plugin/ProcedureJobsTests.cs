@@ -210,6 +210,29 @@ namespace FenroLix.Tests
 			}
 		}
 
+		/// <summary>
+		/// A saved "keyword:names" filter of the procedure browser applies once the library has
+		/// arrived.
+		/// </summary>
+		[Fact]
+		public void ASavedProcedureFilterAppliesWhenTheLibraryArrives()
+		{
+			Configuration.SetValue("ProcedureNameFilter", "usedby+:Shapes.Crate");
+			try
+			{
+				var procedures = new FenroLix.OperatorCollection(FenroLix.OperatorCollection.OperatorCollectionType.Procedures);
+				using (var session = new EngineSession(Crate, Twice))
+				{
+					procedures.SetSource(session.Directory);
+					Assert.Equal(new[] { 5001 }, procedures.FilteredOperators.Select(procedure => procedure.OperatorTypeID));
+				}
+			}
+			finally
+			{
+				Configuration.SetValue("ProcedureNameFilter", "");
+			}
+		}
+
 		[Fact]
 		public void AnUnknownProcedureIdLeavesTheConnectionWorking()
 		{
