@@ -96,10 +96,10 @@ namespace Belsarix.Plugin
 					Directory.CreateDirectory(parent);
 				m_TempPath = parent;
 			}
-			var porpoise = Path.Combine(m_TempPath, purpose_dir_name);
-			if (!Directory.Exists(porpoise))
-				Directory.CreateDirectory(porpoise);
-			return porpoise;
+			var purpose_dir = Path.Combine(m_TempPath, purpose_dir_name);
+			if (!Directory.Exists(purpose_dir))
+				Directory.CreateDirectory(purpose_dir);
+			return purpose_dir;
 		}
 
 

@@ -109,7 +109,7 @@ namespace Belsarix.Plugin
         #endregion
     }
 
-    static class StreamExtensions2
+    static class BoundsStreamExtensions
     {
         /// <summary>
         /// Reads six floats in the order min XYZ, then max XYZ. That order must match the writer on

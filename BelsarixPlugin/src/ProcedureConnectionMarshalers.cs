@@ -133,7 +133,7 @@ namespace Belsarix.Plugin
 
         #region ISelectionBlocking
 
-        public Boolean AllowSection
+        public Boolean AllowSelection
         {
             get
             {

@@ -710,7 +710,7 @@ namespace Belsarix.Plugin
             }
         }
 
-        public Boolean AllowSection
+        public Boolean AllowSelection
         {
             get
             {

@@ -2108,11 +2108,11 @@ namespace Belsarix.Plugin
         /// Divides by zoom, then offsets by the view centre. For example, zoom 2, centre (410,225)
         /// and view (20,10) give world (420,230).
         /// </summary>
-        public Vector2 ViewToWorld(Vector2 vieW_pos)
+        public Vector2 ViewToWorld(Vector2 view_pos)
         {
             float inv_zoom = ViewInvZoom;
             PointF vc = ViewCentre;
-            return new Vector2(vieW_pos.X * inv_zoom + vc.X, vieW_pos.Y * inv_zoom + vc.Y);
+            return new Vector2(view_pos.X * inv_zoom + vc.X, view_pos.Y * inv_zoom + vc.Y);
         }
 
         #endregion

@@ -383,10 +383,10 @@ namespace Vice.Core
         // Bytes sent as message
         private void ProcessBuffer(byte[] buffer)
         {
-            int told = buffer.Length;
+            int remaining = buffer.Length;
             var read_offset = 0;
 
-            while (told > 0 || m_IsBodylessMessage)
+            while (remaining > 0 || m_IsBodylessMessage)
             {
                 int just_processed = 0;
                 // Bodyless messages enter this branch with zero bytes to take, so they complete
@@ -394,9 +394,9 @@ namespace Vice.Core
                 if (m_RemainingMessageByteCount > 0 || m_IsBodylessMessage)
                 {
                     int message_to_process = m_RemainingMessageByteCount;
-                    if (told < m_RemainingMessageByteCount)
+                    if (remaining < m_RemainingMessageByteCount)
                     {
-                        message_to_process = told;
+                        message_to_process = remaining;
                     }
                     just_processed = message_to_process;
                     if (!m_IsBodylessMessage)
@@ -432,9 +432,9 @@ namespace Vice.Core
                 else if (m_RemainingHeaderByteCount > 0)
                 {
                     int fetch = m_RemainingHeaderByteCount;
-                    if (told < m_RemainingHeaderByteCount)
+                    if (remaining < m_RemainingHeaderByteCount)
                     {
-                        fetch = told;
+                        fetch = remaining;
                     }
 
                     just_processed = fetch;
@@ -467,9 +467,9 @@ namespace Vice.Core
                 else if (m_RemainingTypeNameByteCount > 0)
                 {
                     int fetch = m_RemainingTypeNameByteCount;
-                    if (told < m_RemainingTypeNameByteCount)
+                    if (remaining < m_RemainingTypeNameByteCount)
                     {
-                        fetch = told;
+                        fetch = remaining;
                     }
                     just_processed = fetch;
 
@@ -530,7 +530,7 @@ namespace Vice.Core
                 }
 
                 read_offset += just_processed;
-                told -= just_processed;
+                remaining -= just_processed;
             }
 
             Logging.LogMessage("Bond", "MESSAGE: Received Data DONE");

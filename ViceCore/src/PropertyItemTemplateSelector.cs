@@ -27,10 +27,10 @@ namespace Vice.Core
                 {
                     PropertyDataTemplateAttribute template_attrib = (PropertyDataTemplateAttribute)attribs[0];
 
-                    DataTemplate padre = element.TryFindResource(template_attrib.DataTemplateName) as DataTemplate;
-                    if (padre != null)
+                    DataTemplate template = element.TryFindResource(template_attrib.DataTemplateName) as DataTemplate;
+                    if (template != null)
                     {
-                        return padre;
+                        return template;
                     }
                 }
 
@@ -39,10 +39,10 @@ namespace Vice.Core
                 {
                     if (eh.DataType != typeof(string))
                     {
-                        DataTemplate padre = element.TryFindResource("PropertyItem_Container") as DataTemplate;
-                        if (padre != null)
+                        DataTemplate template = element.TryFindResource("PropertyItem_Container") as DataTemplate;
+                        if (template != null)
                         {
-                            return padre;
+                            return template;
                         }
                     }
                 }

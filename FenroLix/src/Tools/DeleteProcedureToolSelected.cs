@@ -97,20 +97,20 @@ namespace FenroLix.Tools
                 }
 
                 MessageBox.Show(msg, "Can't Delete");
-                StringBuilder msg2 = new StringBuilder();
+                StringBuilder dependants_filter = new StringBuilder();
                 // Filters the procedure list to show the dependants of the named procedures, so
                 // the user can see what blocks the deletion.
-                msg2.Append("outside+:");
+                dependants_filter.Append("outside+:");
                 bool first = true;
                 foreach (ProcedureProbe procedure in TargetProcedures)
                 {
                     if (!first)
-                        msg2.Append(',');
+                        dependants_filter.Append(',');
                     first = false;
                     string procedure_name = procedure.FullName;
-                    msg2.Append(procedure_name);
+                    dependants_filter.Append(procedure_name);
                 }
-                ProcedureList.NameFilter = msg2.ToString();
+                ProcedureList.NameFilter = dependants_filter.ToString();
                 return;
             }
             else

@@ -418,8 +418,8 @@ namespace FenroLix.Tools
         private Point ViewToWorld(Point pos)
         {
             var proc = Procedure;
-            var pos_v3 = proc.ViewToWorld(new Vector2((float)pos.X, (float)pos.Y));
-            pos = new Point(pos_v3.X, pos_v3.Y);
+            var world_pos = proc.ViewToWorld(new Vector2((float)pos.X, (float)pos.Y));
+            pos = new Point(world_pos.X, world_pos.Y);
             return pos;
         }
 

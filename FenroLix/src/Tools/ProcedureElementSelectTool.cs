@@ -33,12 +33,12 @@ namespace FenroLix.Tools
             {
                 IProcedureElement element = GetTargets<IProcedureElement>().FirstOrDefault();
                 ISelectionBlocking select_block = element as ISelectionBlocking;
-                if (element != null && (select_block == null || select_block.AllowSection))
+                if (element != null && (select_block == null || select_block.AllowSelection))
                 {
                     ProcedureProbe probe = element.GetProcedure();
-                    ISelectable sell = element as ISelectable;
+                    ISelectable selectable = element as ISelectable;
 
-                    if (probe != null && sell != null)
+                    if (probe != null && selectable != null)
                     {
                         // Without Control the selection is replaced; with Control the click
                         // toggles this element within the existing selection.
@@ -56,12 +56,12 @@ namespace FenroLix.Tools
                         if (probe.Selection.ContainsObject(element))
                         {
                             probe.Selection.RemoveObject(element);
-                            sell.IsSelected = false;
+                            selectable.IsSelected = false;
                         }
                         else
                         {
                             probe.Selection.AddObject(element);
-                            sell.IsSelected = true;
+                            selectable.IsSelected = true;
                         }
                     }
                 }
@@ -83,14 +83,14 @@ namespace FenroLix.Tools
         {
             IProcedureElement element = GetTargets<IProcedureElement>().FirstOrDefault();
             ISelectionBlocking select_block = element as ISelectionBlocking;
-            if (element != null && (select_block == null || select_block.AllowSection))
+            if (element != null && (select_block == null || select_block.AllowSelection))
             {
                 ProcedureProbe probe = element.GetProcedure();
-                ISelectable sell = element as ISelectable;
+                ISelectable selectable = element as ISelectable;
 
                 // With Control held nothing changes here, so a Control press never drops the
                 // current selection.
-                if (probe != null && sell != null && !sell.IsSelected && !IsControl)
+                if (probe != null && selectable != null && !selectable.IsSelected && !IsControl)
                 { 
                     foreach (var other_element in probe.Selection.GetObjects<ISelectable>())
                     {
@@ -99,7 +99,7 @@ namespace FenroLix.Tools
                     probe.Selection.Clear();
 
                     probe.Selection.AddObject(element);
-                    sell.IsSelected = true;
+                    selectable.IsSelected = true;
                 }
 
                 // Runs even when nothing changed so the main window always shows this procedure's

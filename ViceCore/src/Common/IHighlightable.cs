@@ -14,7 +14,7 @@ namespace Vice.Core.Common
     }
     public interface ISelectionBlocking
     {
-        bool AllowSection { get; }
+        bool AllowSelection { get; }
     }
     public interface IHoverTracking
     {

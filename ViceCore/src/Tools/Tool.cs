@@ -173,10 +173,10 @@ namespace Vice.Core.Tools
                 Diags_Contexts.Clear();
                 foreach (object o in m_Contexts)
                 {
-                    object exo = o is IInterfaceMarshal ? ((IInterfaceMarshal)o).GetInterface() : o;
-                    if (exo != null)
+                    object resolved = o is IInterfaceMarshal ? ((IInterfaceMarshal)o).GetInterface() : o;
+                    if (resolved != null)
                     {
-                        Diags_Contexts.Add(exo.GetType().Name);
+                        Diags_Contexts.Add(resolved.GetType().Name);
                     }
                 }
 
@@ -207,10 +207,10 @@ namespace Vice.Core.Tools
                 Diags_Targets.Clear();
                 foreach (object o in targets)
                 {
-                    object exo = o is IInterfaceMarshal ? ((IInterfaceMarshal)o).GetInterface() : o;
-                    if (exo != null)
+                    object resolved = o is IInterfaceMarshal ? ((IInterfaceMarshal)o).GetInterface() : o;
+                    if (resolved != null)
                     {
-                        Diags_Targets.Add(exo.GetType().Name);
+                        Diags_Targets.Add(resolved.GetType().Name);
                     }
                 }
                 
