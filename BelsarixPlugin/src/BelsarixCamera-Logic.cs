@@ -77,7 +77,7 @@ namespace Belsarix.Plugin
             m_Look.Normalize();
             m_Interest = 10.0f;
             // Degrees to radians: 0.017453292 is pi / 180, so 90 degrees gives about 1.5708.
-            m_FieldOfView = fov_degrees * 0.017453292f;
+            m_FieldOfView = fov_degrees * Vice.Core.Maths.Constants.DegreesToRadians;
             m_FieldAspect = field_aspect;
         }
 

@@ -297,7 +297,7 @@ namespace Belsarix.Plugin
         float a = ((float)c) / 3.0f;
         // Each channel is a cosine offset by a third of a cycle, giving values from 0 to 1; at hue
         // 0 the channels are 1.0, 0.25 and 0.25.
-        float d = (float)Math.Cos((hue + a) * 3.141592653589793 * 2.0) * 0.5f + 0.5f;
+        float d = (float)Math.Cos((hue + a) * Math.PI * 2.0) * 0.5f + 0.5f;
         float L = 0.0f;
         float U = 1.0f;
         return L + (U-L) * d;

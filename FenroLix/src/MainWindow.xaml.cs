@@ -2556,7 +2556,7 @@ namespace FenroLix
                         {
                             // 0.017453292 is pi/180, converting one degree per pixel into radians.
                             // Right-drag rotation uses half that rate.
-                            cam.Orbit(dx * 0.017453292f, -dy * 0.017453292f);
+                            cam.Orbit(dx * Vice.Core.Maths.Constants.DegreesToRadians, -dy * Vice.Core.Maths.Constants.DegreesToRadians);
                         }
                         else if (shift)
                         {
@@ -2573,7 +2573,7 @@ namespace FenroLix
                     }
                     else if (this.m_Rightdown)
                     {
-                        cam.Rotate(dx * 0.017453292f * 0.5f, -dy * 0.017453292f * 0.5f);
+                        cam.Rotate(dx * Vice.Core.Maths.Constants.DegreesToRadians * 0.5f, -dy * Vice.Core.Maths.Constants.DegreesToRadians * 0.5f);
                         // Manual rotation stops auto-rotate so the two do not fight.
                         this.m_AutoRotateCamera = false;
                     }

@@ -31,9 +31,9 @@ namespace Vice.Core {
 			Sharp3D.Math.Core.Matrix4F matrix = Sharp3D.Math.Core.Matrix4F.Identity;
 			// Rotations alone form the axes; scale is stored separately in Size rather than baked
 			// into them.
-			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateX(-m_Rotation.X * 0.017453292f);
-			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateY(-m_Rotation.Y * 0.017453292f);
-			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateZ(-m_Rotation.Z * 0.017453292f);
+			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateX(-m_Rotation.X * Maths.Constants.DegreesToRadians);
+			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateY(-m_Rotation.Y * Maths.Constants.DegreesToRadians);
+			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateZ(-m_Rotation.Z * Maths.Constants.DegreesToRadians);
 			m_FrameValue.Size = m_Scale;
 			m_FrameValue.XAxis = new Vector3(matrix.M11, matrix.M12, matrix.M13);
 			m_FrameValue.YAxis = new Vector3(matrix.M21, matrix.M22, matrix.M23);

@@ -373,7 +373,7 @@ namespace Vice.Core
             m_CurrentMessage = null;
 
             m_HeaderByteCount = 0;
-            m_RemainingHeaderByteCount = 20;
+            m_RemainingHeaderByteCount = MessageHeader.DataLength;
             m_TypeNameByteCount = 0;
             m_RemainingTypeNameByteCount = 0;
             m_RemainingMessageByteCount = 0;
@@ -491,7 +491,7 @@ namespace Vice.Core
                         Logging.LogMessage("Bond", "MESSAGE type-name received: {0}", name);
                         ConstructorInfo ctor = null;
                         // Reserved length for type name and header which we already consumed
-                        var reserved_len = 20 + m_MessageHeader.TypeNameLen + 1;
+                        var reserved_len = MessageHeader.DataLength + m_MessageHeader.TypeNameLen + 1;
                         // Known type, a total length covering the header and name, and a name no
                         // longer than declared, or the frame is skipped.
                         if (m_MessageCreators.TryGetValue(name, out ctor)
@@ -509,13 +509,13 @@ namespace Vice.Core
                             // name.Length, which may be before TypeNameLen, leaving the remaining
                             // reserved bytes zero.
                             var res_block = m_CurrentMessage.ReserveBlock(reserved_len);
-                            System.Buffer.BlockCopy(m_MessageHeader.Data, 0, res_block, 0, 20);
+                            System.Buffer.BlockCopy(m_MessageHeader.Data, 0, res_block, 0, MessageHeader.DataLength);
                             for (int i = 0; i < name.Length; i++)
                             {
-                                res_block[20 + i] = (byte)name[i];
+                                res_block[MessageHeader.DataLength + i] = (byte)name[i];
                             }
                             // Assume name always ending in NULL
-                            res_block[20 + name.Length] = 0;
+                            res_block[MessageHeader.DataLength + name.Length] = 0;
 
                             m_IsBodylessMessage = m_RemainingMessageByteCount == 0;
                         }

@@ -137,9 +137,9 @@ namespace Vice.Core {
 			matrix *= Sharp3D.Math.Geometry3D.TransformationF.Scaling(m_Scale.X, m_Scale.Y, m_Scale.Z);
 			// 0.017453292 converts degrees to radians (pi / 180), so 90 becomes about 1.5708; the
 			// angle is negated before use.
-			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateX(-m_Rotation.X * 0.017453292f);
-			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateY(-m_Rotation.Y * 0.017453292f);
-			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateZ(-m_Rotation.Z * 0.017453292f);
+			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateX(-m_Rotation.X * Maths.Constants.DegreesToRadians);
+			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateY(-m_Rotation.Y * Maths.Constants.DegreesToRadians);
+			matrix *= Sharp3D.Math.Geometry3D.TransformationF.RotateZ(-m_Rotation.Z * Maths.Constants.DegreesToRadians);
 			matrix *= Sharp3D.Math.Geometry3D.TransformationF.Translation(m_Translation.X, m_Translation.Y, m_Translation.Z);
 
 			// Only the first three rows are copied; the fourth row of m_MatrixValue keeps whatever

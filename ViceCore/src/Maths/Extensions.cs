@@ -10,7 +10,7 @@ namespace Vice.Core.Maths
         /// </summary>
         private static float ToRadians(this float f)
         {
-            return f * 0.017453292f;
+            return f * Constants.DegreesToRadians;
         }
 
         private static float ToDegrees(this float f)
