@@ -131,11 +131,8 @@ namespace Belsarix.Plugin
             }
 
             // generate the image.
-            var graphfp = GraphFilePath;
-            var imagefp = ImageFilePath;
-
             // Paths are quoted so spaces in them survive as single arguments.
-            string parameter_string = string.Format("-Tgif \"{0}\" -o \"{1}\"", graphfp, imagefp);
+            string parameter_string = string.Format("-Tgif \"{0}\" -o \"{1}\"", GraphFilePath, ImageFilePath);
             m_GenerationProcess = new Process();
             m_GenerationProcess.StartInfo.FileName = GraphVisApplication;
             m_GenerationProcess.StartInfo.WindowStyle = ProcessWindowStyle.Normal;

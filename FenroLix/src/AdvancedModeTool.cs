@@ -102,7 +102,7 @@ namespace FenroLix
 			{
 				File.Delete(GraphFilePath);
 			}
-			((Bond)((MainWindow)Global.ViewRoot).Belsarix).Debug_DumpRemoteBondGraph(GraphFilePath);
+			((MainWindow)Global.ViewRoot).Belsarix.Debug_DumpRemoteBondGraph(GraphFilePath);
 			m_Generator = new Belsarix.Plugin.GraphVis(GraphFilePath);
 			m_Generator.Finished += () =>
 			{

@@ -296,7 +296,7 @@ namespace Vice.Core
 			}
 			set
 			{
-				int new_value = (int)value;
+				int new_value = value;
 				if(Value == null || m_EnumerationValues[new_value].Value != (int)Value)
 				{
 					Value = m_EnumerationValues[new_value].Value;

@@ -779,7 +779,7 @@ namespace FenroLix.Tools
 						// that sink is queued for deletion before it is reconnected.
 						if (connected_const_id != 0)
 						{
-							ProcedureConstantProbe const_probe = (ProcedureConstantProbe)Procedure.EnumerateConstants().Where(cn => cn.ProcedureElementID == connected_const_id).FirstOrDefault();
+							ProcedureConstantProbe const_probe = Procedure.EnumerateConstants().Where(cn => cn.ProcedureElementID == connected_const_id).FirstOrDefault();
 							if (const_probe != null)
 							{
 								// Remove the existing constant matching the operator target (if any)
@@ -803,7 +803,7 @@ namespace FenroLix.Tools
 					{
 						if (connected_const_id != 0)
 						{
-							ProcedureConstantProbe const_probe = (ProcedureConstantProbe)Procedure.EnumerateConstants().Where(cn => cn.ProcedureElementID == connected_const_id).FirstOrDefault();
+							ProcedureConstantProbe const_probe = Procedure.EnumerateConstants().Where(cn => cn.ProcedureElementID == connected_const_id).FirstOrDefault();
 							if (const_probe != null)
 							{
 								// Remove the existing constant matching the procedure output (if any)
@@ -1057,10 +1057,10 @@ namespace FenroLix.Tools
 			// Deselect existing selection
 			foreach (ProcedureOperatorProbe op in Procedure.Selection.GetObjects<Belsarix.Plugin.ProcedureOperatorProbe>())
 			{
-				Vice.Core.Common.ISelectable selectable = op as Vice.Core.Common.ISelectable;
+				Vice.Core.Common.ISelectable selectable = op;
 				if (selectable != null)
 					selectable.IsSelected = false;
-				Vice.Core.Common.IHighlightable highlightable = op as Vice.Core.Common.IHighlightable;
+				Vice.Core.Common.IHighlightable highlightable = op;
 				if (highlightable != null)
 					highlightable.IsHighlighted = false;
 			}

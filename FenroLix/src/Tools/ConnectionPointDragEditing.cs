@@ -79,7 +79,7 @@ namespace FenroLix.Tools
 
 		void EndRearrangement()
 		{
-			ICurrentInsertionIndex insertionPoints = FindTools<ICurrentInsertionIndex>().FirstOrDefault() as ICurrentInsertionIndex;
+			ICurrentInsertionIndex insertionPoints = FindTools<ICurrentInsertionIndex>().FirstOrDefault();
 			Int32 insertionIndex = insertionPoints != null ? insertionPoints.InsertionIndex : -1;
 			DisableInsertionPoints();
 			if (insertionIndex != -1)

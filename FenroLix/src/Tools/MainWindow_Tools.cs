@@ -419,8 +419,7 @@ namespace FenroLix.Tools
         {
             var proc = Procedure;
             var world_pos = proc.ViewToWorld(new Vector2((float)pos.X, (float)pos.Y));
-            pos = new Point(world_pos.X, world_pos.Y);
-            return pos;
+            return new Point(world_pos.X, world_pos.Y);
         }
 
         public SinkViewModel TargetSink

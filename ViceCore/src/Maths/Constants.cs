@@ -9,6 +9,6 @@ namespace Vice.Core.Maths
         /// <summary>
         /// 180/pi, the inverse of DegreesToRadians: about 57.2958.
         /// </summary>
-        public const float RadiansToDegrees = 1f / (float)DegreesToRadians;
+        public const float RadiansToDegrees = 1f / DegreesToRadians;
     }
 }

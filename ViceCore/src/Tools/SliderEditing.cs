@@ -155,8 +155,7 @@ namespace Vice.Core.Tools
                 // For integer targets, rounds to the nearest value with halves going to even: 3.6
                 // becomes 4 and 2.5 becomes 2. An out-of-range value, a null type or a
                 // non-convertible type throws and yields null, so no edit is applied.
-                object RV = Convert.ChangeType(checkValue, PropertyType);
-                return RV;
+                return Convert.ChangeType(checkValue, PropertyType);
             }
             catch { };
             return null;

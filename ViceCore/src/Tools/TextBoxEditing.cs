@@ -199,8 +199,7 @@ namespace Vice.Core.Tools
             string current_text = CurrentText;
             try
             {
-                object new_value = System.Convert.ChangeType(current_text, PropertyType);
-                return new_value;
+                return System.Convert.ChangeType(current_text, PropertyType);
             }
             catch
             {

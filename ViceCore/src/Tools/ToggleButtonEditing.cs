@@ -194,8 +194,7 @@ namespace Vice.Core.Tools
             {
                 if (PropertyType == typeof(bool))
                 {
-                    object RV = Convert.ChangeType(checkValue, PropertyType);
-                    return RV;
+                    return Convert.ChangeType(checkValue, PropertyType);
                 }
                 else if (PropertyType == typeof(int))
                 {
