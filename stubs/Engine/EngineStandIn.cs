@@ -1,6 +1,6 @@
 // BelsarixEngineStandIn stands in for the native Belsarix engine so that the FenroLix editor can run
 // and be tested without it. It renders and synthesises nothing: it listens on 127.0.0.1, accepts
-// the editor, speaks the bond protocol (shared/PROTOCOL.md), builds the engine's side of the bond
+// the editor, speaks the bond protocol, builds the engine's side of the bond
 // tree, keeps a model of every procedure and answers each edit as the engine does.
 //
 // Usage:   BelsarixEngineStandIn.exe [port] [proceduresFolder]

@@ -56,7 +56,7 @@ namespace FenroLix.Tests
 		}
 
 		/// <summary>
-		/// Stands for the tool that issues a job's commands: Tool.IssueCommand opens, closes and
+		/// Stands for the tool that issues an edit's commands: Tool.IssueCommand opens, closes and
 		/// executes them, as the toolbox's tools do with the history it hands them.
 		/// </summary>
 		class Issuer : Augmenter

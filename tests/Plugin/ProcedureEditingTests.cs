@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FenroLix.Tests
 {
-	public class ProcedureJobsTests
+	public class ProcedureEditingTests
 	{
 		static readonly string[] Crate = { "crate.proc", "type 5001", "category Shapes", "name Crate", "resource F",
 			"input 1 Vector3 Size Edge_lengths 2 2 2", "output 1 ModelSegment Model The_crate 1 1",
