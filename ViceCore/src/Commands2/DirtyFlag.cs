@@ -63,12 +63,12 @@ namespace Commands2
             int allState = 0;
             if (SomethingCleaned)
             {
-                allState = DirtyFlag.EDIT_JUST_DIRTIED_STATE;
+                allState = 1;
                 SomethingCleaned = false;
             }
             if (SomethingDirtied)
             {
-                allState = DirtyFlag.UNDO_JUST_DIRTIED_STATE;
+                allState = -1;
                 SomethingDirtied = false;
             }
             return allState;
