@@ -229,11 +229,11 @@ namespace Belsarix.Plugin
 							{
 								int cid = output.ConnectionID;
 
-								// Every sink still recorded as pointing at this operator gets
-								// reconnected to the output currently being visited.
+								// Every sink still recorded as reading this output of this
+								// operator gets reconnected to it.
 								foreach (var sink in Procedure.EnumerateSinks())
 								{
-									if (sink.IsConnectedToOperator && sink.OperatorID == myid)
+									if (sink.IsConnectedToOperator && sink.OperatorID == myid && sink.SourceID == cid)
 									{
 										var connect_cmd = new MEditProcedureConnection();
 										connect_cmd.IsConnecting = true;

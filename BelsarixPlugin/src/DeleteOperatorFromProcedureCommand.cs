@@ -202,11 +202,12 @@ namespace Belsarix.Plugin
 						{
 							var cid = output.ConnectionID;
 
-							// restore any probe sinks
+							// restore any probe sinks reading this output
 							foreach(var sink in Procedure.EnumerateSinks())
 							{
 								if(sink.IsConnectedToOperator
-									&& sink.OperatorID == operator_id)
+									&& sink.OperatorID == operator_id
+									&& sink.SourceID == cid)
 								{
 									// add a new constant to plug the sink
 									var value = (DataValue)sink.OldConstantValue.Clone();

@@ -146,6 +146,30 @@ namespace FenroLix.Tests
 		}
 
 		/// <summary>
+		/// An instance of Fork feeds each of its outputs to its own procedure output. Deleted with
+		/// its connections, each output gets one constant; undone, each goes back to its own pin.
+		/// </summary>
+		[Fact]
+		public void DeletingAnOperatorWithTwoOutputsGroundsEachSinkOnceAndUndoRestoresEach()
+		{
+			string[] split = { "split.proc", "type 5004", "category Maths", "name Split", "resource F", "input 1 Float X A_number 0",
+				"output 1 Float First First 1 1", "output 2 Float Second Second 1 2", "operator 1 5003", "link 1 1 0 1" };
+			using (var session = new EngineSession(Fork, split))
+			{
+				var procedure = session.Directory.FindProcedure(5004);
+				procedure.Ensure(ProcedureIs.Editable);
+				var outputs = procedure.Outputs.Cast<ProcedureOutputProbe>().ToList();
+				session.Issue(procedure, new DeleteOperatorFromProcedureCommand(procedure, procedure.Operators.Cast<ProcedureOperatorProbe>().Single()));
+				Assert.Equal(2, procedure.Constants.Count);
+				Assert.All(outputs, output => Assert.True(output.IsConnectedToConstant));
+
+				session.Undo();
+				session.PumpUntil(() => procedure.Operators.Count == 1);
+				Assert.Equal(new[] { 1, 2 }, outputs.Select(output => output.OperatorOutput));
+			}
+		}
+
+		/// <summary>
 		/// A removed input's sinks are given constants holding their operator inputs' defaults.
 		/// </summary>
 		[Fact]
