@@ -71,7 +71,8 @@ namespace Vice.Core
 
 
         /// <summary>
-        /// A null value counts as success and writes nothing. Any exception from the setter, or a
+        /// A null value counts as success and writes nothing. Any exception while building or
+        /// setting the value (a path that starts at a field has no property to write), or a
         /// read-only property, sets Failed so CheckEffect reports no effect.
         /// </summary>
         bool SetValue(object value)
@@ -83,9 +84,9 @@ namespace Vice.Core
                 int nextindex;
                 FindProperty(out obj, out info, out nextindex);
 
-                object new_property_value = BuildNewPropertyValue(obj, info, nextindex, value);
                 try
                 {
+                    object new_property_value = BuildNewPropertyValue(obj, info, nextindex, value);
                     if (info.CanWrite)
                     {
                         info.SetValue(obj, new_property_value, null);

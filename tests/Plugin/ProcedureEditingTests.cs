@@ -235,6 +235,18 @@ namespace FenroLix.Tests
 		}
 
 		/// <summary>
+		/// An edit whose path starts at a public field finds no property to write: it fails and
+		/// is not recorded, rather than throwing out of the edit.
+		/// </summary>
+		[Fact]
+		public void AnEditOfAFieldAtThePathsStartFailsWithoutThrowing()
+		{
+			var edit = new PropertyEditingCommand(ObjectMarshal.MarshalObject(new Frame()), new[] { "Origin" });
+			edit.ApplyEdit(new Vice.Core.Maths.Vector3(1, 2, 3));
+			Assert.False(edit.CheckEffect());
+		}
+
+		/// <summary>
 		/// A saved "keyword:names" filter of the procedure browser applies once the library has
 		/// arrived.
 		/// </summary>
