@@ -112,6 +112,7 @@ namespace Vice.Core
 
         static Dictionary<string, ConstructorInfo> m_MessageCreators;
         static Dictionary<string, ConstructorInfo> m_BondCreators;
+        static int ms_LongestMessageName;   // Length of the longest registered message type name
 
 		static MachineBond()
 		{
@@ -147,6 +148,7 @@ namespace Vice.Core
 						{
 							var cons = t.GetConstructor(Type.EmptyTypes);
 							m_MessageCreators[t.Name] = cons;
+							ms_LongestMessageName = Math.Max(ms_LongestMessageName, t.Name.Length);
 						}
 						else if (typeof(Bond).IsAssignableFrom(t))
 						{
@@ -473,11 +475,12 @@ namespace Vice.Core
                     }
                     just_processed = fetch;
 
-                    // Append message name
+                    // Append message name. A name longer than every registered one matches none,
+                    // so at most one character past the longest is kept; the rest is consumed.
                     for (int i = 0; i < fetch; i++)
                     {
                         char c = (char)buffer[read_offset + i];
-                        if (c != 0)
+                        if (c != 0 && m_MessageTypeName.Length <= ms_LongestMessageName)
                         {
                             m_MessageTypeName.Append(c);
                         }
