@@ -40,11 +40,12 @@ namespace Vice.Core {
 			m_FrameValue.ZAxis = new Vector3(matrix.M31, matrix.M32, matrix.M33);
 			m_FrameValue.Origin = m_Translation;
 
-			// Compute the full matrix (scale, rotation, translation)
+			// Compute the full matrix (scale, rotation, translation); vectors are columns, so the
+			// translation goes on the left to apply last and its column stays the Frame's origin.
 			Sharp3D.Math.Core.Matrix4F full = Sharp3D.Math.Core.Matrix4F.Identity;
 			full *= Sharp3D.Math.Geometry3D.TransformationF.Scaling(m_Scale.X, m_Scale.Y, m_Scale.Z);
 			full *= matrix;
-			full *= Sharp3D.Math.Geometry3D.TransformationF.Translation(m_Translation.X, m_Translation.Y, m_Translation.Z);
+			full = Sharp3D.Math.Geometry3D.TransformationF.Translation(m_Translation.X, m_Translation.Y, m_Translation.Z) * full;
 
 			m_MatrixValue.M11 = full.M11;
 			m_MatrixValue.M12 = full.M12;
